@@ -88,7 +88,7 @@ public static class Phase4Bench
                 var count = Math.Min(frameSamples, samples.Length - offset);
                 var frame = new float[count];
                 Array.Copy(samples, offset, frame, 0, count);
-                transcriber.FeedChunk(new AudioChunk(frame, sampleRate, baseTime), hasSpeech: true);
+                transcriber.FeedChunk(new AudioChunk(frame, sampleRate, baseTime), isSpeechActive: true);
                 baseTime = baseTime.AddMilliseconds(32d);
 
                 if (realtimeFeed)
@@ -102,7 +102,7 @@ public static class Phase4Bench
 
             // A trailing silent frame marked hasSpeech false signals the end of the utterance so
             // the transcriber can flush its final result.
-            transcriber.FeedChunk(new AudioChunk(new float[frameSamples], sampleRate, baseTime), hasSpeech: false);
+            transcriber.FeedChunk(new AudioChunk(new float[frameSamples], sampleRate, baseTime), isSpeechActive: false);
             WaitForQuiescence(updateEvents);
             // Quiescence waits for callbacks to stop, and idle then waits for the transcriber's
             // own pending work. Metrics are read only after both.
@@ -490,13 +490,13 @@ public static class Phase4Bench
         var maxUtteranceSamples = Math.Max(chunkSamples + leftSamples + rightSamples, 2048);
 
         return new StreamingOptions(
-            Enabled: true,
-            ChunkSamples: chunkSamples,
-            MinEncoderSamples: minEncoderSamples,
-            LeftContextSamples: leftSamples,
-            RightContextSamples: rightSamples,
-            MaxUtteranceSamples: maxUtteranceSamples,
-            PartialTextMinWords: 3);
+            enabled: true,
+            chunkSamples: chunkSamples,
+            minSamplesForPartial: minEncoderSamples,
+            leftContextSamples: leftSamples,
+            rightContextSamples: rightSamples,
+            maxContextSamples: maxUtteranceSamples,
+            maxConsecutiveFailures: 3);
     }
 
     private static StreamingLatencyPreset ParseStreamingPreset(string? value)
@@ -594,7 +594,7 @@ public static class Phase4Bench
                     var count = Math.Min(frameSamples, samples.Length - offset);
                     var frame = new float[count];
                     Array.Copy(samples, offset, frame, 0, count);
-                    transcriber.FeedChunk(new AudioChunk(frame, sampleRate, baseTime), hasSpeech: true);
+                    transcriber.FeedChunk(new AudioChunk(frame, sampleRate, baseTime), isSpeechActive: true);
                     baseTime = baseTime.AddMilliseconds(32d);
 
                     if (realtime)
@@ -603,7 +603,7 @@ public static class Phase4Bench
                     }
                 }
 
-                transcriber.FeedChunk(new AudioChunk(new float[frameSamples], sampleRate, baseTime), hasSpeech: false);
+                transcriber.FeedChunk(new AudioChunk(new float[frameSamples], sampleRate, baseTime), isSpeechActive: false);
                 WaitForQuiescence(updateEvents);
                 WaitForIdle(transcriber, stderr: null, entry.SampleId);
 

@@ -69,9 +69,9 @@ public sealed class AudioCaptureService : IAudioCaptureSource, IDisposable
             ActiveDeviceId: _activeDeviceId ?? _lastKnownDeviceId,
             InputWaveFormat: InputWaveFormat?.ToString() ?? "unknown",
             DataCallbacks: callbacks,
-            TotalBytes: totalBytes,
-            NonZeroBytes: nonZeroBytes,
-            NonZeroRatio: ratio);
+            RawBytesTotal: totalBytes,
+            RawBytesNonZero: nonZeroBytes,
+            RawBytesNonZeroRatio: ratio);
     }
 
     public static IReadOnlyList<AudioInputDevice> ListInputDevices()

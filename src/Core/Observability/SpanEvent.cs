@@ -1,11 +1,5 @@
 namespace IceWhisper.Core.Observability;
 
-public enum SpanStatus
-{
-    Ok,
-    Error
-}
-
 /// <summary>
 /// Completed span record. StartTime and EndTime are strings; the tracer fills them with round-trip
 /// ("O") UTC timestamps.

@@ -351,7 +351,7 @@ public sealed class DictationPipeline
         }
         else
         {
-            SetStateIfCurrent(hasSpeech ? PipelineState.Capturing : PipelineState.Listening, generation.Value);
+            SetStateIfCurrent(hasSpeech ? PipelineState.SpeechDetected : PipelineState.Capturing, generation.Value);
         }
 
         _streamingProvider.FeedChunk(chunk, hasSpeech);

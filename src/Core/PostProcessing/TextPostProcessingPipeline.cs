@@ -454,7 +454,7 @@ public sealed class TextPostProcessor
             var aiResult = await settings.AiFormatter.FormatAsync(
                 text: finalText,
                 mode: formattingMode,
-                customInstructions: profile?.CustomPrompt,
+                customPrompt: profile?.CustomPrompt,
                 context: context,
                 previousInjection: previousInjection,
                 cancellationToken: cancellationToken
