@@ -107,7 +107,7 @@ public sealed class HistoryPaneViewModel : INotifyPropertyChanged
     public void RefreshEntries()
     {
         // Results are capped at 500, so Entries and Export cover at most that many matches.
-        var entries = _store.Search(_searchText, limit: 500);
+        var entries = _store.Search(_searchText, maxResults: 500);
         // Selection is remembered by Id because Clear below replaces the objects and drops the old
         // selection.
         var previouslySelected = _selectedEntry?.Id;

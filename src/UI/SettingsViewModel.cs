@@ -305,6 +305,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
 
             _hotkeyGesture = value;
             OnPropertyChanged();
+            ScheduleAutoSave();
         }
     }
 
@@ -1061,7 +1062,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
             SchemaVersion: 1,
             General: new GeneralSettings(LaunchAtLogin, SoundEffectsEnabled, _selectedDictationMode, _selectedOverlayPosition),
             Model: new ModelSettings(
-                Variant: SelectedModelDisplayName,
+                ModelVariant: SelectedModelDisplayName,
                 Language: _selectedLanguage,
                 SpeedAccuracyBias: SpeedAccuracyBias,
                 SelectedModelId: _selectedModelId,

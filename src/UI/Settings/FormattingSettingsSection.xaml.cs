@@ -107,18 +107,18 @@ public partial class FormattingSettingsSection : UserControl
 
             // A finished download also selects the model and turns AI formatting on, so it is used
             // without a second click.
-            _viewModel.EndFormatterModelDownload(item.Id, succeeded: true, statusText: "Installed");
+            _viewModel.EndFormatterModelDownload(item.Id, success: true, statusMessage: "Installed");
             _viewModel.SelectedFormatterModelId = item.Id;
             _viewModel.AiFormattingEnabled = true;
             _viewModel.FormatterModelStatus = $"Installed - {item.DisplayName}";
         }
         catch (OperationCanceledException)
         {
-            _viewModel.EndFormatterModelDownload(item.Id, succeeded: false, statusText: "Download canceled.");
+            _viewModel.EndFormatterModelDownload(item.Id, success: false, statusMessage: "Download canceled.");
         }
         catch (Exception ex)
         {
-            _viewModel.EndFormatterModelDownload(item.Id, succeeded: false, statusText: "Download failed.");
+            _viewModel.EndFormatterModelDownload(item.Id, success: false, statusMessage: "Download failed.");
             _viewModel.FormatterModelStatus = $"Download failed: {ex.Message}";
         }
         finally

@@ -123,12 +123,12 @@ public partial class ModelSettingsSection : UserControl
                 progress).ConfigureAwait(true);
 
             _viewModel.ModelActionStatus = $"Downloaded: {Path.GetFileName(modelPath)}";
-            _viewModel.EndModelDownload(selected.Id, succeeded: true);
+            _viewModel.EndModelDownload(selected.Id, success: true);
         }
         catch (Exception ex)
         {
             _viewModel.ModelActionStatus = $"Download failed: {ex.Message}";
-            _viewModel.EndModelDownload(selected.Id, succeeded: false);
+            _viewModel.EndModelDownload(selected.Id, success: false);
             MessageBox.Show(
                 $"Model download failed.\n{ex.Message}",
                 "IceWhisper Settings",
