@@ -6,5 +6,6 @@ namespace IceWhisper.Platform;
 public enum TextInjectionMethod
 {
     UnicodeSendInput,
-    ClipboardPaste
+    ClipboardPaste,
+    TerminalTyping
 }

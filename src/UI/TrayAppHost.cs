@@ -864,7 +864,7 @@ public sealed class TrayAppHost : IDisposable
                                     // Same sentence revised — delete old text, type new version.
                                     var method = foregroundApp?.IsTerminal == true
                                         ? TextInjectionMethod.TerminalTyping
-                                        : TextInjectionMethod.UnicodeTyping;
+                                        : TextInjectionMethod.UnicodeSendInput;
                                     try
                                     {
                                         _logger.Information("Cross-burst revision: replacing {OldLength} chars. RunId={RunId}",
@@ -1325,7 +1325,7 @@ public sealed class TrayAppHost : IDisposable
         }
 
         var isTerminal = foregroundApp?.IsTerminal == true;
-        var primaryMethod = isTerminal ? TextInjectionMethod.TerminalTyping : TextInjectionMethod.UnicodeTyping;
+        var primaryMethod = isTerminal ? TextInjectionMethod.TerminalTyping : TextInjectionMethod.UnicodeSendInput;
 
         try
         {
