@@ -197,7 +197,7 @@ public static class Phase4Bench
         return 0;
     }
 
-    private static Dictionary<string, string> ParseOptions(string[] args)
+    internal static Dictionary<string, string> ParseOptions(string[] args)
     {
         // Option names match case-insensitively, and a repeated option keeps the last value.
         var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
