@@ -57,7 +57,7 @@ public sealed class AsrTests : IDisposable
     }
 
     [Fact]
-    public void StreamingTranscriberSendsPartialThenFinalThroughParakeetEngine()
+    public async Task StreamingTranscriberSendsPartialThenFinalThroughParakeetEngine()
     {
         using var engine = new ParakeetEngine(Model("encoder-parakeet-tdt-0.6b-v2.onnx"), Model("decoder_joint-parakeet-tdt-0.6b-v2.onnx"), Model("parakeet_vocab_1024.json"));
         var transcriber = new StreamingTranscriber(engine, new StreamingOptions(chunkSamples: 8000, minSamplesForPartial: 4000, leftContextSamples: 16000));
@@ -73,7 +73,7 @@ public sealed class AsrTests : IDisposable
         }
 
         transcriber.FeedChunk(new AudioChunk(new float[512], 16000, start), isSpeechActive: false);
-        transcriber.WhenIdle().Wait();
+        await transcriber.WhenIdle();
 
         Assert.Equal([("hello", false), ("hello", true)], updates.Select(u => (u.Text, u.IsFinal)));
         Assert.Equal("hello", transcriber.CompletedTranscript());

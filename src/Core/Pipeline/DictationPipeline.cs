@@ -156,8 +156,9 @@ public sealed class DictationPipeline
             generation = _runGeneration;
             stateBeforeStop = _state;
         }
-        // Clips shorter than FallbackMinSamples (1024 samples) are not transcribed as whole audio.
-        var shouldFallbackToFullAudio = maybeSegment is null && fullAudio.Length >= FallbackMinSamples;
+        // Clips shorter than FallbackMinSamples (1024 samples) are not transcribed as whole audio, nor
+        // is a run whose segment final already came (it would type the text twice).
+        var shouldFallbackToFullAudio = maybeSegment is null && fullAudio.Length >= FallbackMinSamples && !HasFinalInRun(generation);
         var streamingCompletedTranscript = TryGetStreamingCompletedTranscript();
         // Streaming text counts only if no batch final was already emitted in this run, so it does
         // not produce a duplicate.
