@@ -176,10 +176,10 @@ public partial class App : Application
         // this point carry the real version.
         _deviceContextProvider = () => DeviceContext.Current(appVersion, buildNumber);
         _observability = new ObservabilityService(
-            maxBreadcrumbs: 100,
+            breadcrumbCapacity: 100,
             store: _observabilityStore,
-            deviceContextProvider: _deviceContextProvider,
-            strictMode: false);
+            contextProvider: _deviceContextProvider,
+            ownsStore: false);
     }
 
     private void StartObservabilityRetentionTimer()
@@ -235,7 +235,7 @@ public partial class App : Application
                 source: "DispatcherUnhandledException",
                 eventArgs.Exception,
                 isTerminating: true,
-                observability?.GetRecentBreadcrumbs(maxCount: 100) ?? Array.Empty<Breadcrumb>());
+                observability?.GetRecentBreadcrumbs(limit: 100) ?? Array.Empty<Breadcrumb>());
             // Marking the exception handled keeps the app running even though the event is
             // recorded as terminating.
             eventArgs.Handled = true;
@@ -255,7 +255,7 @@ public partial class App : Application
                     source: "AppDomainUnhandledException",
                     exception,
                     isTerminating: eventArgs.IsTerminating,
-                    observability?.GetRecentBreadcrumbs(maxCount: 100) ?? Array.Empty<Breadcrumb>());
+                    observability?.GetRecentBreadcrumbs(limit: 100) ?? Array.Empty<Breadcrumb>());
             }
         };
 
@@ -270,7 +270,7 @@ public partial class App : Application
                 source: "TaskSchedulerUnobservedTaskException",
                 eventArgs.Exception,
                 isTerminating: false,
-                observability?.GetRecentBreadcrumbs(maxCount: 100) ?? Array.Empty<Breadcrumb>());
+                observability?.GetRecentBreadcrumbs(limit: 100) ?? Array.Empty<Breadcrumb>());
             // Marks the exception observed so it does not escalate.
             eventArgs.SetObserved();
         };
@@ -296,7 +296,7 @@ public partial class App : Application
         var envelope = new ObservabilityEnvelope(
             EventId: Guid.NewGuid().ToString(),
             Timestamp: DateTimeOffset.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
-            EventType: ObservabilityEventType.Crash,
+            Type: ObservabilityEventType.Crash,
             AppVersion: context.AppVersion,
             BuildNumber: context.BuildNumber,
             Platform: context.Platform,
@@ -307,12 +307,12 @@ public partial class App : Application
         var payload = new CrashEvent(
             Source: source,
             ExceptionType: exception.GetType().FullName ?? exception.GetType().Name,
-            Message: exception.Message,
+            ExceptionMessage: exception.Message,
             StackTrace: exception.ToString(),
             IsTerminating: isTerminating,
             Threads: new[] { $"ManagedThreadId={Environment.CurrentManagedThreadId}" },
-            Modules: Array.Empty<string>(),
-            Breadcrumbs: breadcrumbs.TakeLast(100).ToArray());
+            BinaryImages: Array.Empty<string>(),
+            LastBreadcrumbs: breadcrumbs.TakeLast(100).ToArray());
 
         try
         {

@@ -12,7 +12,7 @@ namespace IceWhisper.UI;
 /// </summary>
 public sealed class AppState : INotifyPropertyChanged
 {
-    private PipelineState _pipelineState = PipelineState.Ready;
+    private PipelineState _pipelineState = PipelineState.Idle;
     private string _lastTranscription = "No transcription yet.";
     /// <summary>
     /// Initial status text names the Shift+Caps dictation shortcut.

@@ -15,7 +15,7 @@ using IceWhisper.Core.Pipeline;
 using IceWhisper.Core.PostProcessing;
 using IceWhisper.Core.Vad;
 using IceWhisper.Platform;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Serilog;
 
 namespace IceWhisper.UI;
@@ -159,6 +159,8 @@ public sealed class TrayAppHost : IDisposable
         };
 
         _trayIcon.TrayLeftMouseUp += HandleTrayLeftClick;
+        // Efficiency mode would throttle the process that records and transcribes.
+        _trayIcon.ForceCreate(enablesEfficiencyMode: false);
     }
 
     public void Initialize()
@@ -524,11 +526,11 @@ public sealed class TrayAppHost : IDisposable
             var streamingOptions = new StreamingOptions(
                 enabled: true,
                 chunkSamples: chunkSamples,
-                partialCadenceSamples: Math.Max(512, chunkSamples / 2),
-                chunkLeftContextSamples: leftSamples,
-                chunkRightContextSamples: rightSamples,
-                windowSamples: windowSamples,
-                minimumCommitHypotheses: 3);
+                minSamplesForPartial: Math.Max(512, chunkSamples / 2),
+                leftContextSamples: leftSamples,
+                rightContextSamples: rightSamples,
+                maxContextSamples: windowSamples,
+                maxConsecutiveFailures: 3);
 
             _pipeline = new DictationPipeline(
                 _capture,
@@ -775,7 +777,7 @@ public sealed class TrayAppHost : IDisposable
                             foregroundApp is null
                                 ? null
                                 : new PostProcessingAppInfo(foregroundApp.ProcessName, foregroundApp.ProcessName, foregroundApp.IsTerminal),
-                            contextSnippet: contextSnippet,
+                            context: contextSnippet,
                             previousInjection: previousInjection).ConfigureAwait(false);
                         postProcessStopwatch.Stop();
                         _observability?.CaptureSpan("postProcessing", postProcessStopwatch.Elapsed.TotalMilliseconds, new Dictionary<string, string>
