@@ -21,11 +21,11 @@ public sealed class HotkeyManager : IDisposable
         Win = 8
     }
 
-    private const int WH_KEYBOARD_LL = 13;
-    private const int WM_KEYDOWN = 0x0100;
-    private const int WM_SYSKEYDOWN = 0x0104;
-    private const uint WM_QUIT = 0x0012;
-    private const uint LLKHF_INJECTED = 0x10;
+    private const int WhKeyboardLl = 13;
+    private const int WmKeyDown = 0x0100;
+    private const int WmSysKeyDown = 0x0104;
+    private const uint WmQuit = 0x0012;
+    private const uint LlkhfInjected = 0x10;
 
     private static readonly Dictionary<string, Modifiers> ModifierNames = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -121,7 +121,7 @@ public sealed class HotkeyManager : IDisposable
         if (thread is not null)
         {
             // WM_QUIT ends the message loop; the thread then removes its hook.
-            PostThreadMessageW(threadId, WM_QUIT, 0, 0);
+            PostThreadMessageW(threadId, WmQuit, 0, 0);
             thread.Join();
         }
     }
@@ -145,7 +145,7 @@ public sealed class HotkeyManager : IDisposable
             try
             {
                 _hookThreadId = GetCurrentThreadId();
-                hook = SetWindowsHookExW(WH_KEYBOARD_LL, _hookProc, GetModuleHandleW(null), 0);
+                hook = SetWindowsHookExW(WhKeyboardLl, _hookProc, GetModuleHandleW(null), 0);
                 if (hook == 0)
                 {
                     failure = new Win32Exception(Marshal.GetLastWin32Error(), "SetWindowsHookEx failed.");
@@ -191,8 +191,8 @@ public sealed class HotkeyManager : IDisposable
         if (nCode >= 0)
         {
             var info = Marshal.PtrToStructure<KBDLLHOOKSTRUCT>(lParam);
-            var isDown = wParam is WM_KEYDOWN or WM_SYSKEYDOWN;
-            if ((info.flags & LLKHF_INJECTED) == 0 && HandleKey((int)info.vkCode, isDown))
+            var isDown = wParam is WmKeyDown or WmSysKeyDown;
+            if ((info.flags & LlkhfInjected) == 0 && HandleKey((int)info.vkCode, isDown))
             {
                 return 1;
             }

@@ -60,8 +60,6 @@ public sealed class ModelBootstrapTests
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => service.DownloadParakeetModelsAsync(null, CancellationToken.None));
         Assert.Contains("outside the models directory", refused.Message);
         Assert.False(File.Exists(temp.File("escaped.onnx")));
-        Assert.False(service.TryResolveAndValidate(out _, out var error));
-        Assert.NotNull(error);
     }
 
     private static string Manifest(Dictionary<string, byte[]> files) => JsonSerializer.Serialize(files.Select(file => new

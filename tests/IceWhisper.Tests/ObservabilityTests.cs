@@ -51,7 +51,7 @@ public sealed class ObservabilityTests : IDisposable
     }
 
     [Fact]
-    public void QueryReturnsNewestFirstAndRetentionDropsByCountThenByAge()
+    public void QueryReturnsTheNewestOldestFirstAndRetentionDropsByCountThenByAge()
     {
         using var service = new ObservabilityService(store: _store);
         for (var i = 0; i < 5; i++)
@@ -59,10 +59,10 @@ public sealed class ObservabilityTests : IDisposable
             service.CaptureSpan($"op{i}", i);
         }
 
-        Assert.Equal(new[] { "op4", "op3" }, service.GetRecentSpanRecords(2).Select(r => r.Payload.OperationName));
+        Assert.Equal(new[] { "op3", "op4" }, service.GetRecentSpanRecords(2).Select(r => r.Payload.OperationName));
 
         _store.ApplyRetention(retentionDays: 30, maxEvents: 3);
-        Assert.Equal(new[] { "op4", "op3", "op2" }, service.GetRecentSpanRecords().Select(r => r.Payload.OperationName));
+        Assert.Equal(new[] { "op2", "op3", "op4" }, service.GetRecentSpanRecords().Select(r => r.Payload.OperationName));
 
         // A retention of zero days puts the cut-off at now, so every stored row is older.
         _store.ApplyRetention(retentionDays: 0, maxEvents: 100);

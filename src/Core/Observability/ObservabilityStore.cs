@@ -55,7 +55,7 @@ public sealed class ObservabilityStore : IDisposable
     }
 
     /// <summary>
-    /// Newest first, at most limit rows.
+    /// The newest rows, at most limit of them, oldest first.
     /// </summary>
     public IReadOnlyList<StoredEvent> Query(ObservabilityEventType type, int limit)
     {
@@ -78,6 +78,7 @@ public sealed class ObservabilityStore : IDisposable
                     reader.GetDouble(5)));
             }
 
+            rows.Reverse();
             return rows;
         }
     }
