@@ -1021,7 +1021,8 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
 
     /// <summary>
     /// Progress for an unknown id is ignored. A successful download shows a full bar and a
-    /// completion text. A failed one clears both.
+    /// completion text, and schedules a save so the app can build the pipeline for the new model.
+    /// A failed one clears both.
     /// </summary>
     public void EndModelDownload(string modelId, bool success)
     {
@@ -1035,7 +1036,17 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         item.IsDownloading = false;
         item.DownloadProgressPercent = success ? 100 : 0;
         item.DownloadProgressText = success ? "Download complete." : string.Empty;
+        if (success)
+        {
+            ScheduleAutoSave();
+        }
     }
+
+    /// <summary>
+    /// The profile editor binds straight to the selected profile's properties, so its edits
+    /// schedule the save through here.
+    /// </summary>
+    public void OnSelectedProfileEdited() => ScheduleAutoSave();
 
     /// <summary>
     /// The given profiles are added as they are, not cloned. Selection resets to the first profile,

@@ -371,7 +371,9 @@ public sealed class TrayAppHost : IDisposable
                 _frostOverlay = null;
             }
 
-            var needsPipelineRebuild = previousAdvanced != _appSettings.Advanced || previousModel != _appSettings.Model;
+            // With no pipeline (a model that was missing has since been downloaded, say) it is
+            // built again even though the settings are unchanged.
+            var needsPipelineRebuild = _pipeline is null || previousAdvanced != _appSettings.Advanced || previousModel != _appSettings.Model;
             RefreshInputDeviceMenu();
             // Rebuilding disposes the capture device and the engines, so it is postponed while
             // recording. The new settings take effect the next time the pipeline is initialized.

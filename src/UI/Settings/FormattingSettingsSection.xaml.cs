@@ -288,6 +288,11 @@ public partial class FormattingSettingsSection : UserControl
         _viewModel.RemoveAlwaysCapitalizeTerm(term);
     }
 
+    private void SelectedProfile_SourceUpdated(object sender, System.Windows.Data.DataTransferEventArgs e)
+    {
+        _viewModel?.OnSelectedProfileEdited();
+    }
+
     private static void ShowVocabularyValidationError(string message)
     {
         MessageBox.Show(message, "IceWhisper Settings", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -40,8 +40,7 @@ public partial class ModelSettingsSection : UserControl
             return;
         }
 
-        // Download and delete first select the clicked row, so row actions and the selected-model
-        // buttons share one path.
+        // Download first selects the clicked row, so the downloaded model becomes the active one.
         _viewModel.SelectedModelId = item.Id;
         await DownloadModelByIdAsync(item.Id);
     }
@@ -51,9 +50,6 @@ public partial class ModelSettingsSection : UserControl
         if (_viewModel is not null &&
             sender is FrameworkElement { DataContext: SettingsViewModel.ModelCatalogItem item })
         {
-            _viewModel.SelectedModelId = item.Id;
-            // This selects the row first, so the active-model guard below always refuses a row
-            // delete.
             DeleteModelById(item.Id);
         }
     }
