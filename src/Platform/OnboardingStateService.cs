@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using IceWhisper.Core.Helpers;
-using Serilog;
 
 namespace IceWhisper.Platform;
 
@@ -52,29 +51,7 @@ public sealed class OnboardingStateService
     {
         lock (_gate)
         {
-            if (!File.Exists(_statePath))
-            {
-                return OnboardingStep.None;
-            }
-
-            try
-            {
-                return LoadFromPath(_statePath);
-            }
-            catch (Exception ex)
-            {
-                Log.Warning(ex, "Failed to load onboarding state from {Path}; attempting backup", _statePath);
-                try
-                {
-                    var backupPath = _statePath + ".bak";
-                    return File.Exists(backupPath) ? LoadFromPath(backupPath) : OnboardingStep.None;
-                }
-                catch (Exception backupEx)
-                {
-                    Log.Warning(backupEx, "Failed to load onboarding state backup for {Path}", _statePath);
-                    return OnboardingStep.None;
-                }
-            }
+            return AtomicFileWriter.Read(_statePath, LoadFromPath, OnboardingStep.None, "onboarding state");
         }
     }
 

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using IceWhisper.Core.Helpers;
-using Serilog;
 
 namespace IceWhisper.Core.Configuration;
 
@@ -32,33 +31,7 @@ public sealed class AppSettingsStore
     {
         lock (_gate)
         {
-            if (!File.Exists(_storagePath))
-            {
-                return AppSettingsSnapshot.Default;
-            }
-
-            try
-            {
-                return LoadFromPath(_storagePath);
-            }
-            catch (Exception ex)
-            {
-                Log.Warning(ex, "Failed to load app settings from {Path}; attempting backup", _storagePath);
-                var backupPath = _storagePath + ".bak";
-                if (File.Exists(backupPath))
-                {
-                    try
-                    {
-                        return LoadFromPath(backupPath);
-                    }
-                    catch (Exception backupEx)
-                    {
-                        Log.Warning(backupEx, "Failed to load app settings backup from {Path}", backupPath);
-                    }
-                }
-
-                return AppSettingsSnapshot.Default;
-            }
+            return AtomicFileWriter.Read(_storagePath, LoadFromPath, AppSettingsSnapshot.Default, "app settings");
         }
     }
 

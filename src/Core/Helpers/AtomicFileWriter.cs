@@ -1,3 +1,5 @@
+using Serilog;
+
 namespace IceWhisper.Core.Helpers;
 
 /// <summary>
@@ -40,6 +42,41 @@ public static class AtomicFileWriter
             catch
             {
             }
+        }
+    }
+
+    /// <summary>
+    /// Reads a file written by Write. A missing file gives fallback; one that cannot be read gives
+    /// its ".bak" copy, and when that cannot be read either, fallback. Never throws.
+    /// </summary>
+    public static T Read<T>(string path, Func<string, T> readFromPath, T fallback, string description)
+    {
+        if (!File.Exists(path))
+        {
+            return fallback;
+        }
+
+        try
+        {
+            return readFromPath(path);
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "Failed to load {Description:l} from {Path}; attempting backup", description, path);
+            var backupPath = path + ".bak";
+            if (File.Exists(backupPath))
+            {
+                try
+                {
+                    return readFromPath(backupPath);
+                }
+                catch (Exception backupEx)
+                {
+                    Log.Warning(backupEx, "Failed to load {Description:l} backup from {Path}", description, backupPath);
+                }
+            }
+
+            return fallback;
         }
     }
 }

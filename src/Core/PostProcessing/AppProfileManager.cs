@@ -2,7 +2,6 @@ using System.IO;
 using System.Text.Json;
 using IceWhisper.Core.Models;
 using IceWhisper.Core.Helpers;
-using Serilog;
 
 namespace IceWhisper.Core.PostProcessing;
 
@@ -102,32 +101,7 @@ public sealed class AppProfileManager
 
     private List<AppProfile>? LoadProfiles()
     {
-        if (!File.Exists(_storagePath))
-        {
-            return null;
-        }
-
-        try
-        {
-            return LoadProfilesFromPath(_storagePath);
-        }
-        catch (Exception ex)
-        {
-            Log.Warning(ex, "Failed to load app profiles from {Path}; attempting backup", _storagePath);
-            var backupPath = _storagePath + ".bak";
-            if (File.Exists(backupPath))
-            {
-                try
-                {
-                    return LoadProfilesFromPath(backupPath);
-                }
-                catch (Exception backupEx)
-                {
-                    Log.Warning(backupEx, "Failed to load app profile backup from {Path}", backupPath);
-                }
-            }
-            return null;
-        }
+        return AtomicFileWriter.Read(_storagePath, LoadProfilesFromPath, null, "app profiles");
     }
 
     private List<AppProfile>? LoadProfilesFromPath(string path)

@@ -2,7 +2,6 @@ using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using IceWhisper.Core.Helpers;
-using Serilog;
 
 namespace IceWhisper.Core.PostProcessing;
 
@@ -109,33 +108,7 @@ public sealed class CustomVocabularyStore
 
     private CustomVocabularySnapshot Load()
     {
-        if (!File.Exists(_storagePath))
-        {
-            return new CustomVocabularySnapshot();
-        }
-
-        try
-        {
-            return LoadFromPath(_storagePath);
-        }
-        catch (Exception ex)
-        {
-            Log.Warning(ex, "Failed to load custom vocabulary from {Path}; attempting backup", _storagePath);
-            var backupPath = _storagePath + ".bak";
-            if (File.Exists(backupPath))
-            {
-                try
-                {
-                    return LoadFromPath(backupPath);
-                }
-                catch (Exception backupEx)
-                {
-                    Log.Warning(backupEx, "Failed to load custom vocabulary backup from {Path}", backupPath);
-                }
-            }
-
-            return new CustomVocabularySnapshot();
-        }
+        return AtomicFileWriter.Read(_storagePath, LoadFromPath, new CustomVocabularySnapshot(), "custom vocabulary");
     }
 
     private static CustomVocabularySnapshot LoadFromPath(string path)

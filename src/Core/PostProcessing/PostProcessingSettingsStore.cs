@@ -1,6 +1,5 @@
 using System.Text.Json;
 using IceWhisper.Core.Helpers;
-using Serilog;
 
 namespace IceWhisper.Core.PostProcessing;
 
@@ -31,33 +30,7 @@ public sealed class PostProcessingSettingsStore
     {
         lock (_gate)
         {
-            if (!File.Exists(_storagePath))
-            {
-                return PostProcessingSettings.Default;
-            }
-
-            try
-            {
-                return LoadFromPath(_storagePath);
-            }
-            catch (Exception ex)
-            {
-                Log.Warning(ex, "Failed to load post-processing settings from {Path}; attempting backup", _storagePath);
-                var backupPath = _storagePath + ".bak";
-                if (File.Exists(backupPath))
-                {
-                    try
-                    {
-                        return LoadFromPath(backupPath);
-                    }
-                    catch (Exception backupEx)
-                    {
-                        Log.Warning(backupEx, "Failed to load post-processing settings backup from {Path}", backupPath);
-                    }
-                }
-
-                return PostProcessingSettings.Default;
-            }
+            return AtomicFileWriter.Read(_storagePath, LoadFromPath, PostProcessingSettings.Default, "post-processing settings");
         }
     }
 
