@@ -108,48 +108,55 @@ public sealed class DictationTests : IDisposable
     }
 
     [Fact]
-    public void StopFallsBackToTheFullAudioAndDropsTheFinalOfASupersededRun()
+    public void StopFallsBackToTheFullAudioOnEveryRun()
     {
+        var finals = new List<string>();
+        var idle = new ManualResetEventSlim();
+        var pipeline = new DictationPipeline(new FixedCapture(new float[3000]), new ScriptedVad(false, false, false, false), new SpeechSegmenter(32), new LengthAsr())
+        {
+            OnFinalResult = result => { lock (finals) { finals.Add(result.Text); } },
+            OnStateChange = state => { if (state == PipelineState.Idle) { idle.Set(); } },
+        };
+
+        // No speech, so no segment: Stop transcribes everything captured, in the second run too.
+        for (var run = 0; run < 2; run++)
+        {
+            idle.Reset();
+            pipeline.ProcessFixtureChunk(Chunk(new float[512], 0));
+            pipeline.ProcessFixtureChunk(Chunk(new float[512], 1));
+            pipeline.Stop();
+            Assert.True(idle.Wait(TimeSpan.FromSeconds(10)));
+        }
+
+        Assert.Equal(["3000 samples", "3000 samples"], finals);
+    }
+
+    [Theory]
+    [InlineData(true, new[] { true, true, false, true }, new[] { "1024 samples", "512 samples" })]
+    [InlineData(false, new[] { true, true, false, false }, new[] { "1024 samples" })]
+    public void StopWaitsForASegmentStillBeingTranscribedAndKeepsItsFinal(bool streaming, bool[] speech, string[] expected)
+    {
+        // The segment's transcription is still running when Stop comes: a flushed tail is
+        // transcribed after it, and the full audio is not transcribed again.
         var asr = new LengthAsr();
         var finals = new List<string>();
         var idle = new ManualResetEventSlim();
-        var spans = new CountdownEvent(2);
-        var pipeline = new DictationPipeline(new FixedCapture(new float[3000]), new ScriptedVad(false, false), new SpeechSegmenter(32), asr)
+        var pipeline = new DictationPipeline(new FixedCapture(new float[3000]), new ScriptedVad(speech), new SpeechSegmenter(32), asr, new StreamingOptions(enabled: streaming))
         {
             OnFinalResult = result => { lock (finals) { finals.Add(result.Text); } },
             OnStateChange = state => { if (state == PipelineState.Idle) { idle.Set(); } },
-        };
-
-        // No speech, so no segment: Stop transcribes everything captured.
-        pipeline.ProcessFixtureChunk(Chunk(new float[512], 0));
-        pipeline.ProcessFixtureChunk(Chunk(new float[512], 1));
-        pipeline.Stop();
-        Assert.True(idle.Wait(TimeSpan.FromSeconds(10)));
-        Assert.Equal(["3000 samples"], finals);
-
-        // A segment's transcription is still running when Stop starts the final one: its result
-        // belongs to a superseded run and is dropped.
-        finals.Clear();
-        idle.Reset();
-        pipeline = new DictationPipeline(new FixedCapture(new float[3000]), new ScriptedVad(true, true, false), new SpeechSegmenter(32), asr)
-        {
-            OnFinalResult = result => { lock (finals) { finals.Add(result.Text); } },
-            OnStateChange = state => { if (state == PipelineState.Idle) { idle.Set(); } },
-            OnSpanComplete = (name, _, _) => { if (name == "asr.batchTranscribe") { spans.Signal(); } },
         };
         asr.Gate.Reset();
-        for (var i = 0; i < 3; i++)
+        for (var i = 0; i < speech.Length; i++)
         {
             pipeline.ProcessFixtureChunk(Chunk(new float[512], i));
         }
 
         Assert.True(asr.Entered.Wait(TimeSpan.FromSeconds(10)));
         pipeline.Stop();
-        Assert.True(idle.Wait(TimeSpan.FromSeconds(10)));
         asr.Gate.Set();
-        Assert.True(spans.Wait(TimeSpan.FromSeconds(10)));
-        Thread.Sleep(200);
-        Assert.Equal(["3000 samples"], finals);
+        Assert.True(idle.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(expected, finals);
     }
 
     [Fact]
@@ -173,6 +180,38 @@ public sealed class DictationTests : IDisposable
         Assert.Equal([("hello", false, 1, 16000), ("hello", false, 2, 24000), ("hello", true, 3, 24000)],
             updates.Select(u => (u.Text, u.IsFinal, u.Revision, u.AudioSamples)));
         Assert.Equal("hello", provider.CompletedTranscript());
+    }
+
+    [Fact]
+    public async Task StreamingProvidersKeepSpeechThatArrivesWhileADecodeIsStillRunning()
+    {
+        // A chunk result still pending when speech ends with a short tail joins the completed text.
+        var asr = new LengthAsr();
+        var transcriber = new StreamingTranscriber(asr, new StreamingOptions(chunkSamples: 512, minSamplesForPartial: 512, leftContextSamples: 512));
+        transcriber.StartRun();
+        transcriber.FeedChunk(Chunk(new float[512], 0), isSpeechActive: true);
+        await transcriber.WhenIdle();
+        asr.Gate.Reset();
+        transcriber.FeedChunk(Chunk(new float[512], 1), isSpeechActive: true);
+        transcriber.FeedChunk(Chunk(new float[100], 2), isSpeechActive: true);
+        transcriber.FeedChunk(Chunk(new float[512], 3), isSpeechActive: false);
+        asr.Gate.Set();
+        await transcriber.WhenIdle();
+        Assert.Equal("512 samples 1024 samples", transcriber.CompletedTranscript());
+
+        // Speech fed while an utterance's final decode runs starts the next utterance.
+        var provider = new WhisperNetStreamingProvider(asr);
+        provider.StartRun();
+        provider.FeedChunk(Chunk(new float[512], 0), isSpeechActive: true);
+        await provider.WhenIdle();
+        asr.Gate.Reset();
+        provider.FeedChunk(Chunk(new float[512], 1), isSpeechActive: false);
+        provider.FeedChunk(Chunk(new float[1000], 2), isSpeechActive: true);
+        asr.Gate.Set();
+        await provider.WhenIdle();
+        provider.FeedChunk(Chunk(new float[512], 3), isSpeechActive: false);
+        await provider.WhenIdle();
+        Assert.Equal("1000 samples", provider.CompletedTranscript());
     }
 
     private static void Record(List<string> events, string entry, ManualResetEventSlim? signal)

@@ -18,8 +18,8 @@ public sealed class DictationPipeline
     private readonly StreamingOptions _streamingOptions;
     private readonly IStreamingProvider _streamingProvider;
     /// <summary>
-    /// Bumped on each start, on each Stop path that hands work off, and when a run is abandoned, so
-    /// callbacks can tell whether they still belong to the current run.
+    /// Bumped on each start and when a run is abandoned, so callbacks can tell whether they still
+    /// belong to the current run.
     /// </summary>
     private ulong _runGeneration;
     private bool _isRunning;
@@ -168,25 +168,22 @@ public sealed class DictationPipeline
         {
             lock (_stateLock)
             {
-                // The new generation makes any segment inference still queued from Handle drop its
-                // result, so this continuation alone emits the final.
-                _runGeneration++;
-                generation = _runGeneration;
                 _state = PipelineState.Transcribing;
             }
             OnStateChange?.Invoke(PipelineState.Transcribing);
 
             // This waits for the streaming provider to drain before its completed transcript is
-            // read and reset.
-            _ = _streamingProvider.WhenIdle().ContinueWith(_ =>
+            // read and reset, and then queues behind any segment inference still pending from
+            // Handle, whose final is kept.
+            _ = _streamingProvider.WhenIdle().ContinueWith(_ => EnqueueInference(() =>
             {
                 try
                 {
                     var finalizedStreamingTranscript = TryGetStreamingCompletedTranscript();
                     _streamingProvider.Reset();
                     // Flushed segment audio comes first, then the full recording, and only then
-                    // the streaming transcript.
-                    var fallbackAudio = maybeSegment?.Samples ?? (shouldFallbackToFullAudio ? fullAudio : null);
+                    // the streaming transcript; the last two only if no segment final came.
+                    var fallbackAudio = maybeSegment?.Samples ?? (shouldFallbackToFullAudio && !HasFinalInRun(generation) ? fullAudio : null);
                     if (fallbackAudio is not null)
                     {
                         try
@@ -203,7 +200,7 @@ public sealed class DictationPipeline
                             OnError?.Invoke(ex);
                         }
                     }
-                    else if (!string.IsNullOrWhiteSpace(finalizedStreamingTranscript))
+                    else if (!HasFinalInRun(generation) && !string.IsNullOrWhiteSpace(finalizedStreamingTranscript))
                     {
                         MarkFinalEmitted(generation);
                         OnFinalResult?.Invoke(new TranscriptionResult(
@@ -219,7 +216,7 @@ public sealed class DictationPipeline
                     // throws.
                     TransitionToIdle(generation);
                 }
-            }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
+            }), CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
         }
         else if (maybeSegment is not null)
         {
@@ -277,6 +274,13 @@ public sealed class DictationPipeline
                 var speechEndUtc = DateTime.UtcNow;
                 EnqueueInference(() =>
                 {
+                    // A segment inference queued before Stop may have emitted the final meanwhile.
+                    if (HasFinalInRun(generation))
+                    {
+                        TransitionToIdle(generation);
+                        return;
+                    }
+
                     try
                     {
                         var result = TranscribeWithSpan(fullAudio);
@@ -410,7 +414,7 @@ public sealed class DictationPipeline
 
     /// <summary>
     /// Lets fixture chunks start a run without opening the capture device. Unlike Start, it does
-    /// not clear the stopping or final flags.
+    /// not clear the stopping flag.
     /// </summary>
     private void EnsureFixtureRun()
     {
@@ -423,6 +427,7 @@ public sealed class DictationPipeline
 
             _runGeneration++;
             _isRunning = true;
+            _hasFinalInRun = false;
             _state = PipelineState.Capturing;
         }
 
@@ -473,8 +478,7 @@ public sealed class DictationPipeline
     {
         lock (_stateLock)
         {
-            // Marks are ignored for an older generation, but _isRunning is not checked, so a Stop
-            // continuation can still set the flag after its generation bump.
+            // Marks are ignored for an older generation; _isRunning is not checked.
             if (_runGeneration == generation)
             {
                 _hasFinalInRun = true;

@@ -79,17 +79,25 @@ public sealed class StreamingTranscriber : IStreamingProvider
                     requestBatch.AddRange(BuildFinalRequestsForSpeechEnd());
                 }
 
-                // When speech ends with no tail to send, the rolling text is promoted here; when
-                // tail requests are sent, the final result does the promotion in RunInference
-                // instead.
-                if (requestBatch is null || requestBatch.Count == 0)
+                // When speech ends with no tail to send, the rolling text is promoted by a job
+                // queued behind the chunk results still pending, so their text is merged first;
+                // when tail requests are sent, the final result does the promotion in
+                // RunInference instead.
+                if (requestBatch is { Count: 0 })
                 {
-                    if (!string.IsNullOrWhiteSpace(_rollingTranscript))
+                    ulong generation = _generation;
+                    EnqueueInference(() =>
                     {
-                        _lastCompletedTranscript = _rollingTranscript;
-                        _rollingTranscript = string.Empty;
-                        _lastEmittedText = string.Empty;
-                    }
+                        lock (_stateLock)
+                        {
+                            if (_generation == generation && !string.IsNullOrWhiteSpace(_rollingTranscript))
+                            {
+                                _lastCompletedTranscript = _rollingTranscript;
+                                _rollingTranscript = string.Empty;
+                                _lastEmittedText = string.Empty;
+                            }
+                        }
+                    });
                 }
 
                 // The utterance buffer is cleared right away; the queued requests already hold

@@ -213,13 +213,13 @@ public sealed class WhisperNetStreamingProvider : IStreamingProvider
                 _lastTranscribeAtUtc = DateTime.UtcNow;
                 _consecutiveFailures = 0;
 
-                // Clear buffer after final to start fresh
+                // Drop the decoded audio after a final to start fresh
                 if (request.IsFinal)
                 {
-                    // Clearing only after a final means the next utterance starts from an empty
-                    // buffer, while interim decodes keep the whole utterance and re-decode it from
-                    // the start.
-                    _audioBuffer.Clear();
+                    // Dropping only after a final means the next utterance starts from the speech
+                    // that arrived during this decode, while interim decodes keep the whole
+                    // utterance and re-decode it from the start.
+                    _audioBuffer.RemoveRange(0, Math.Min(request.Audio.Length, _audioBuffer.Count));
                 }
 
                 // The pending final is built only after this decode has cleared the in-flight
