@@ -214,6 +214,18 @@ public sealed class DictationTests : IDisposable
         Assert.Equal("1000 samples", provider.CompletedTranscript());
     }
 
+    [Fact]
+    public void CaptureHandsOnChunksAndKeepsTheRecordingWhenTheDeviceStoppedOnItsOwn()
+    {
+        using var capture = new AudioCaptureService(chunkSize: 512);
+        var chunks = new List<int>();
+        capture.OnAudioChunk = chunk => chunks.Add(chunk.Samples.Length);
+        capture.ProcessConvertedSamples(new float[1300]);
+
+        Assert.Equal([512, 512], chunks);
+        Assert.Equal(1300, capture.StopCapture().Length);
+    }
+
     private static void Record(List<string> events, string entry, ManualResetEventSlim? signal)
     {
         lock (events)

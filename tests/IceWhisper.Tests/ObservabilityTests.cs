@@ -70,6 +70,24 @@ public sealed class ObservabilityTests : IDisposable
     }
 
     [Fact]
+    public void AHandleNeverDisposedIsFinishedByItsFinalizerEvenWhenTheCallbackThrows()
+    {
+        var finished = 0;
+        var tracer = new SpanTracer(_ =>
+        {
+            Interlocked.Increment(ref finished);
+            throw new ObjectDisposedException("store");
+        });
+        StartAndDrop(tracer);
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.Equal((1, 0), (finished, tracer.ActiveSpanCount));
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void StartAndDrop(SpanTracer tracer) => tracer.StartSpan("leaked");
+    }
+
+    [Fact]
     public void ExportedBundleMasksHomeFolderAndUserName()
     {
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);

@@ -36,6 +36,7 @@ public sealed class PostProcessingTests : IDisposable
 
         Assert.Equal("IceWhisper posts JSON to GitHub, then.", result.Text);
         Assert.Equal(new[] { "voice-commands", "custom-vocabulary" }, result.AppliedTransforms);
+        Assert.Equal("she said \"hi\" and left.", (await processor.ProcessAsync("she said open quote hi close quote and left period", null)).Text);
 
         // Without the profile's app, the stored correction applies; the store reloads from disk.
         var reloaded = new CustomVocabularyStore(_temp.File("custom-vocabulary.json"));

@@ -79,7 +79,13 @@ public sealed class AudioCaptureService : IAudioCaptureSource, IDisposable
         using var enumerator = new MMDeviceEnumerator();
         return enumerator
             .EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active)
-            .Select(device => new AudioInputDevice(device.ID, device.FriendlyName, device.State.ToString()))
+            .Select(device =>
+            {
+                using (device)
+                {
+                    return new AudioInputDevice(device.ID, device.FriendlyName, device.State.ToString());
+                }
+            })
             .ToArray();
     }
 
@@ -223,7 +229,12 @@ public sealed class AudioCaptureService : IAudioCaptureSource, IDisposable
         {
             if (!IsCapturing)
             {
-                return [];
+                // After the device stopped on its own, what it recorded before is still handed
+                // over.
+                lock (_bufferLock)
+                {
+                    return _fullCaptureBuffer.Drain();
+                }
             }
 
             // _isStopping blocks StartCapture and re-warm until teardown ends. _stopRequested

@@ -84,16 +84,16 @@ public sealed class ToneSoundPlayer : IDisposable
 
     private void EnsureTonesGenerated()
     {
-        // Fast check without locking; _startTone is set before _stopTone, but both are set within
-        // the same lock.
-        if (_startTone is not null)
+        // Fast check without locking; _startTone is set before _stopTone, so a set _stopTone means
+        // both are ready.
+        if (_stopTone is not null)
         {
             return;
         }
 
         lock (_initLock)
         {
-            if (_startTone is not null)
+            if (_stopTone is not null)
             {
                 return;
             }

@@ -71,7 +71,14 @@ public sealed class SpanHandle : IDisposable
     /// </summary>
     ~SpanHandle()
     {
-        Finish();
+        try
+        {
+            Finish();
+        }
+        catch
+        {
+            // Thrown on the finalizer thread, the callback's exception would end the process.
+        }
     }
 }
 
@@ -183,7 +190,7 @@ public sealed class SpanTracer
             span.SpanId);
 
         // Runs outside the lock on the finishing thread, which can be the finalizer thread; an
-        // exception here propagates to the caller of Finish.
+        // exception here propagates to the caller of Finish, except on that thread.
         _onSpanCompleted?.Invoke(evt);
         return evt;
     }

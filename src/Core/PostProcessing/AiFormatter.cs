@@ -311,14 +311,14 @@ public sealed class AiFormatter
         int timeoutMs,
         CancellationToken cancellationToken)
     {
-        // The delay token is the caller's token, so cancelling makes the delay fault and lets the
-        // operation win WhenAny; the engine's own reaction to the token then decides the outcome.
+        // The delay token is the caller's token, so cancelling ends the delay early and is not
+        // taken as a timeout; the engine's own reaction to the token then decides the outcome.
         var operationTask = operation();
         var timeoutTask = Task.Delay(timeoutMs, cancellationToken);
 
         // On timeout the engine task is abandoned, not cancelled; it keeps running and any later
         // fault in it is never observed.
-        if (await Task.WhenAny(operationTask, timeoutTask).ConfigureAwait(false) == timeoutTask)
+        if (await Task.WhenAny(operationTask, timeoutTask).ConfigureAwait(false) == timeoutTask && !cancellationToken.IsCancellationRequested)
         {
             throw new TimeoutException("formatter timed out");
         }

@@ -31,18 +31,15 @@ public sealed class AppProfileManager
 
     public void ReplaceProfiles(IEnumerable<AppProfile> profiles)
     {
-        List<AppProfile> cached;
         lock (_cacheLock)
         {
             _profilesCache = profiles.ToList();
-            cached = _profilesCache.ToList();
         }
-        Persist(cached);
+        Persist();
     }
 
     public void Upsert(AppProfile profile)
     {
-        List<AppProfile> cached;
         lock (_cacheLock)
         {
             // Matching on Id or on the process name (ignoring case) means a new profile for an
@@ -52,27 +49,24 @@ public sealed class AppProfileManager
             if (existingIndex >= 0)
             {
                 _profilesCache[existingIndex] = profile;
+                // A second entry that matched on the other key goes too, so one is left.
+                _profilesCache.RemoveAll(existing => !ReferenceEquals(existing, profile) && (existing.Id == profile.Id || string.Equals(existing.AppProcessName, profile.AppProcessName, StringComparison.OrdinalIgnoreCase)));
             }
             else
             {
                 _profilesCache.Add(profile);
             }
-            // The copy is taken under the cache lock and written outside it, so readers are not
-            // blocked by disk I/O.
-            cached = _profilesCache.ToList();
         }
-        Persist(cached);
+        Persist();
     }
 
     public void RemoveProfile(Guid id)
     {
-        List<AppProfile> cached;
         lock (_cacheLock)
         {
             _profilesCache!.RemoveAll(profile => profile.Id == id);
-            cached = _profilesCache.ToList();
         }
-        Persist(cached);
+        Persist();
     }
 
     public AppProfile? ProfileForProcessName(string? processName)
@@ -89,12 +83,14 @@ public sealed class AppProfileManager
         }
     }
 
-    private void Persist(List<AppProfile> profiles)
+    private void Persist()
     {
-        // Serializes file writes from concurrent updates.
+        // Serializes file writes from concurrent updates. The copy is taken under the cache lock
+        // once this lock is held, so the last write has the newest list, and written outside the
+        // cache lock, so readers are not blocked by disk I/O.
         lock (_persistLock)
         {
-            var json = JsonSerializer.Serialize(profiles, _jsonOptions);
+            var json = JsonSerializer.Serialize(AllProfiles(), _jsonOptions);
             AtomicFileWriter.Write(_storagePath, json);
         }
     }

@@ -244,13 +244,14 @@ public sealed class VoiceCommandProcessor
                     AppendWord(ref result, token, attachToPrevious: false);
                     break;
                 // Quotes alternate open and close: the opening one takes a leading space and the
-                // next word attaches to it, the closing one attaches to the word before. An
-                // unpaired quote leaves the state open for the rest of the text.
+                // next word attaches to it, the closing one attaches to the word before and is
+                // followed by a space. An unpaired quote leaves the state open for the rest of
+                // the text.
                 case "\"":
                     if (inDoubleQuote)
                     {
                         TrimTrailingSpaces(ref result);
-                        result += token;
+                        result += token + " ";
                     }
                     else
                     {
