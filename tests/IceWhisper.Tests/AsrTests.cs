@@ -30,6 +30,17 @@ public sealed class AsrTests : IDisposable
     }
 
     [Fact]
+    public void TdtDecoderKeepsStateOnABlankTheBackendPredicts()
+    {
+        var backend = new ScriptedBackend((1, 1), (3, 1), (2, 1)) { Predicts = true };
+        var text = new TdtDecoder(backend, new Tokenizer(["<unk>", "▁a", "b"])).Decode(new EncoderOutput(new float[3], 3, 1));
+
+        Assert.Equal("ab", text);
+        // The predicted blank on frame 1 moves time on; the call after it sees the state of call 1.
+        Assert.Equal([(3, 0, 0f), (1, 1, 1f), (1, 2, 1f)], backend.Calls);
+    }
+
+    [Fact]
     public void TokenizerJoinsWordPiecesAndDropsUnknownAndOutOfRangeIds()
     {
         var tokenizer = new Tokenizer(["<unk>", "▁hel", "lo", "▁world", "!", "▁"]);
@@ -84,6 +95,9 @@ public sealed class AsrTests : IDisposable
     {
         public List<(int Target, int Time, float State)> Calls { get; } = [];
 
+        /// <summary>Returns the token and duration as the backend's own prediction instead of logits.</summary>
+        public bool Predicts { get; init; }
+
         public DecoderStepOutput RunDecoderStep(EncoderOutput encoderOutput, int targetToken, float[] state1, float[] state2, int timeIndex = 0)
         {
             var (token, duration) = script[Calls.Count];
@@ -92,7 +106,9 @@ public sealed class AsrTests : IDisposable
             logits[token] = 1;
             logits[4 + duration] = 1;
             var state = Enumerable.Repeat((float)Calls.Count, DecoderConstants.StateSize).ToArray();
-            return new DecoderStepOutput(logits, logits.Length, state, state);
+            return Predicts
+                ? new DecoderStepOutput(new float[1], 1, state, state, token, duration)
+                : new DecoderStepOutput(logits, logits.Length, state, state);
         }
     }
 }

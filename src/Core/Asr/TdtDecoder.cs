@@ -71,12 +71,12 @@ public sealed class TdtDecoder
                 int predictedToken = step.PredictedToken.Value;
                 int predictedDuration = Math.Max(1, step.PredictedDuration ?? 1);
                 currentTime += predictedDuration;
-                state1 = step.State1;
-                state2 = step.State2;
                 if (predictedToken != _blankIndex)
                 {
                     emittedTokens.Add(predictedToken);
                     currentToken = predictedToken;
+                    state1 = step.State1;
+                    state2 = step.State2;
                 }
 
                 continue;
