@@ -41,6 +41,20 @@ public sealed class AsrTests : IDisposable
     }
 
     [Fact]
+    public void FeatureExtractorReflectsBothEdgesAlike()
+    {
+        // 1808 samples pad to 2320 = 400 + 12 * 160, so the reversed clip gives the 13 frames in
+        // reverse order when each edge is reflected about its end sample.
+        var random = new Random(1);
+        var audio = Enumerable.Range(0, 1808).Select(_ => random.NextSingle() - 0.5f).ToArray();
+        var extractor = new AudioFeatureExtractor();
+        var forward = extractor.ExtractFeatures(audio).Values;
+        var backward = extractor.ExtractFeatures(audio.Reverse().ToArray()).Values;
+
+        Assert.All(forward.Select((value, i) => (value, backward[i / 13 * 13 + 12 - i % 13])), pair => Assert.Equal(pair.Item1, pair.Item2, 0.001f));
+    }
+
+    [Fact]
     public void TokenizerJoinsWordPiecesAndDropsUnknownAndOutOfRangeIds()
     {
         var tokenizer = new Tokenizer(["<unk>", "▁hel", "lo", "▁world", "!", "▁"]);

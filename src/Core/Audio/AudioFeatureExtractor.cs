@@ -127,7 +127,7 @@ public sealed class AudioFeatureExtractor
             {
                 // Clamped so audio shorter than padAmount still reads in bounds.
                 var reflectLeft = Math.Min(audio.Length - 1, padAmount - i);
-                var reflectRight = Math.Max(0, audio.Length - 2 - i);
+                var reflectRight = Math.Max(0, audio.Length - 1 - padAmount + i);
                 padded[i] = audio[reflectLeft];
                 padded[padded.Length - 1 - i] = audio[reflectRight];
             }
