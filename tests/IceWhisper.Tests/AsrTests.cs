@@ -1,8 +1,10 @@
+using Google.Protobuf;
 using IceWhisper.Core.Asr;
 using IceWhisper.Core.Audio;
 using IceWhisper.Core.Models;
 using IceWhisper.Core.Onnx;
 using IceWhisper.Core.Pipeline;
+using Onnx;
 
 namespace IceWhisper.Tests;
 
@@ -79,6 +81,24 @@ public sealed class AsrTests : IDisposable
         Assert.Equal((7, 1024), (encoded.EncodedFrames, encoded.EncodedBins));
         Assert.Throws<OnnxRuntimeException>(() => encoder.RunEncoder(new FeatureTensor(new float[80 * 7], 80, 7)));
         Assert.Throws<OnnxRuntimeException>(() => new OnnxDecoderSession(Model("encoder-parakeet-tdt-0.6b-v2.onnx")));
+    }
+
+    [Fact]
+    public void OnnxDecoderSessionSendsTargetsAsTheModelDeclaresThem()
+    {
+        // The same decoder with int64 targets and target_length.
+        var model = ModelProto.Parser.ParseFrom(File.ReadAllBytes(Model("decoder_joint-parakeet-tdt-0.6b-v2.onnx")));
+        foreach (var input in model.Graph.Input.Where(input => input.Name.StartsWith("target")))
+        {
+            input.Type.TensorType.ElemType = 7;
+        }
+
+        File.WriteAllBytes(Model("decoder-int64.onnx"), model.ToByteArray());
+        using var decoder = new OnnxDecoderSession(Model("decoder-int64.onnx"));
+        var state = new float[OnnxDecoderSession.StateSize];
+        var step = decoder.RunDecoderStep(new EncoderOutput(new float[1024 * 2], 2), targetToken: 1, state, state);
+
+        Assert.Equal(100f, step.Logits[2]); // the row for target "▁hel" favours "lo"
     }
 
     [Fact]

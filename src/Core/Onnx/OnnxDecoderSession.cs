@@ -62,7 +62,6 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
         // bins, frames]. Values must therefore be stored bins-major: 1024 rows, each holding
         // EncodedFrames values.
         var encoderTensor = new DenseTensor<float>(encoderOutput.Values.AsMemory(), new[] { 1, encoderOutput.EncodedBins, encoderOutput.EncodedFrames });
-        var targetTensor = new DenseTensor<int>(new Memory<int>(new[] { targetToken }), new[] { 1, 1 });
         // Each state of 1280 values is viewed as [2, 1, 640], two layers of 640 for a batch of
         // one, so 2 * 1 * 640 must stay equal to StateSize.
         var state1Tensor = new DenseTensor<float>(state1.AsMemory(), new[] { 2, 1, 640 });
@@ -73,7 +72,7 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
         var inputs = new List<NamedOnnxValue>
         {
             NamedOnnxValue.CreateFromTensor(_encoderInputName, encoderTensor),
-            NamedOnnxValue.CreateFromTensor(_targetInputName, targetTensor),
+            CreateIntegerInput(_targetInputName, targetToken, new[] { 1, 1 }),
             NamedOnnxValue.CreateFromTensor(_state1InputName, state1Tensor),
             NamedOnnxValue.CreateFromTensor(_state2InputName, state2Tensor),
         };
@@ -81,8 +80,7 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
         if (!string.IsNullOrWhiteSpace(_targetLengthInputName))
         {
             // A length of 1 matches the single target token sent at each step.
-            var targetLengthTensor = new DenseTensor<int>(new Memory<int>(new[] { 1 }), new[] { 1 });
-            inputs.Add(NamedOnnxValue.CreateFromTensor(_targetLengthInputName, targetLengthTensor));
+            inputs.Add(CreateIntegerInput(_targetLengthInputName, 1, new[] { 1 }));
         }
 
         // The index input is fed only when it is a separate input. If it shared a name with the
@@ -157,6 +155,14 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
     }
 
     public void Dispose() => _session.Dispose();
+
+    /// <summary>
+    /// Wraps one value in the element type the model declares for the input, int64 or int32.
+    /// </summary>
+    private NamedOnnxValue CreateIntegerInput(string name, int value, int[] shape)
+        => _inputMetadata[name].ElementDataType == TensorElementType.Int64
+            ? NamedOnnxValue.CreateFromTensor(name, new DenseTensor<long>(new[] { (long)value }, shape))
+            : NamedOnnxValue.CreateFromTensor(name, new DenseTensor<int>(new[] { value }, shape));
 
     private static SessionOptions CreateSessionOptions() => new()
     {
