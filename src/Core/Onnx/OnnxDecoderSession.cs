@@ -29,7 +29,8 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
         {
             // Any failure while loading the model or resolving input names is rethrown as
             // OnnxRuntimeException together with the path.
-            _session = new InferenceSession(modelPath, CreateSessionOptions());
+            using var options = CreateSessionOptions();
+            _session = new InferenceSession(modelPath, options);
             _inputMetadata = _session.InputMetadata;
             var resolved = ResolveInputBindings(_inputMetadata);
             _encoderInputName = resolved.encoderInput;

@@ -23,7 +23,8 @@ public sealed class OnnxEncoderSession : IDisposable
 
         try
         {
-            _session = new InferenceSession(modelPath, CreateSessionOptions());
+            using var options = CreateSessionOptions();
+            _session = new InferenceSession(modelPath, options);
         }
         catch (Exception ex)
         {

@@ -40,7 +40,8 @@ public sealed class OnnxVadSession : IDisposable
 
         try
         {
-            _session = new InferenceSession(modelPath, CreateSessionOptions());
+            using var options = CreateSessionOptions();
+            _session = new InferenceSession(modelPath, options);
         }
         catch (Exception ex)
         {
