@@ -40,7 +40,7 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
             _state1InputName = resolved.state1Input;
             _state2InputName = resolved.state2Input;
         }
-        catch (Exception ex) { throw new OnnxRuntimeException($"Failed to create decoder ONNX session from '{modelPath}'.", ex); }
+        catch (Exception ex) { _session?.Dispose(); throw new OnnxRuntimeException($"Failed to create decoder ONNX session from '{modelPath}'.", ex); }
     }
 
     public DecoderStepOutput RunDecoderStep(EncoderOutput? encoderOutput, int targetToken, float[]? state1, float[]? state2, int timeIndex = 0)
