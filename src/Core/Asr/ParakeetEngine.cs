@@ -27,9 +27,19 @@ public sealed class ParakeetEngine : IAsrTranscriber, IStreamingAsrTranscriber, 
         AudioFeatureExtractor? featureExtractor = null)
     {
         _encoderSession = new OnnxEncoderSession(encoderPath);
-        _decoderSession = new OnnxDecoderSession(decoderPath);
-        var tokenizer = Tokenizer.FromVocabularyPath(vocabularyPath);
-        _decoder = new TdtDecoder(_decoderSession, tokenizer);
+        try
+        {
+            _decoderSession = new OnnxDecoderSession(decoderPath);
+            var tokenizer = Tokenizer.FromVocabularyPath(vocabularyPath);
+            _decoder = new TdtDecoder(_decoderSession, tokenizer);
+        }
+        catch
+        {
+            _decoderSession?.Dispose();
+            _encoderSession.Dispose();
+            throw;
+        }
+
         // With no extractor given, the one built from a null argument is used.
         _featureExtractor = featureExtractor ?? new AudioFeatureExtractor(null);
     }
