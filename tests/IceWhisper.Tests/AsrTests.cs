@@ -1,8 +1,10 @@
+using Google.Protobuf;
 using IceWhisper.Core.Asr;
 using IceWhisper.Core.Audio;
 using IceWhisper.Core.Models;
 using IceWhisper.Core.Onnx;
 using IceWhisper.Core.Pipeline;
+using Onnx;
 
 namespace IceWhisper.Tests;
 
@@ -27,6 +29,31 @@ public sealed class AsrTests : IDisposable
         // (target, time, state seen): a zero-duration blank still advances; "b" with duration 0 stays
         // on frame 3; only emitting calls (2, 3 and 5) hand their state on.
         Assert.Equal([(3, 0, 0f), (3, 1, 0f), (1, 3, 2f), (2, 3, 3f), (2, 4, 3f)], backend.Calls);
+    }
+
+    [Fact]
+    public void TdtDecoderKeepsStateOnABlankTheBackendPredicts()
+    {
+        var backend = new ScriptedBackend((1, 1), (3, 1), (2, 1)) { Predicts = true };
+        var text = new TdtDecoder(backend, new Tokenizer(["<unk>", "▁a", "b"])).Decode(new EncoderOutput(new float[3], 3, 1));
+
+        Assert.Equal("ab", text);
+        // The predicted blank on frame 1 moves time on; the call after it sees the state of call 1.
+        Assert.Equal([(3, 0, 0f), (1, 1, 1f), (1, 2, 1f)], backend.Calls);
+    }
+
+    [Fact]
+    public void FeatureExtractorReflectsBothEdgesAlike()
+    {
+        // 1808 samples pad to 2320 = 400 + 12 * 160, so the reversed clip gives the 13 frames in
+        // reverse order when each edge is reflected about its end sample.
+        var random = new Random(1);
+        var audio = Enumerable.Range(0, 1808).Select(_ => random.NextSingle() - 0.5f).ToArray();
+        var extractor = new AudioFeatureExtractor();
+        var forward = extractor.ExtractFeatures(audio).Values;
+        var backward = extractor.ExtractFeatures(audio.Reverse().ToArray()).Values;
+
+        Assert.All(forward.Select((value, i) => (value, backward[i / 13 * 13 + 12 - i % 13])), pair => Assert.Equal(pair.Item1, pair.Item2, 0.001f));
     }
 
     [Fact]
@@ -57,6 +84,24 @@ public sealed class AsrTests : IDisposable
     }
 
     [Fact]
+    public void OnnxDecoderSessionSendsTargetsAsTheModelDeclaresThem()
+    {
+        // The same decoder with int64 targets and target_length.
+        var model = ModelProto.Parser.ParseFrom(File.ReadAllBytes(Model("decoder_joint-parakeet-tdt-0.6b-v2.onnx")));
+        foreach (var input in model.Graph.Input.Where(input => input.Name.StartsWith("target")))
+        {
+            input.Type.TensorType.ElemType = 7;
+        }
+
+        File.WriteAllBytes(Model("decoder-int64.onnx"), model.ToByteArray());
+        using var decoder = new OnnxDecoderSession(Model("decoder-int64.onnx"));
+        var state = new float[OnnxDecoderSession.StateSize];
+        var step = decoder.RunDecoderStep(new EncoderOutput(new float[1024 * 2], 2), targetToken: 1, state, state);
+
+        Assert.Equal(100f, step.Logits[2]); // the row for target "▁hel" favours "lo"
+    }
+
+    [Fact]
     public async Task StreamingTranscriberSendsPartialThenFinalThroughParakeetEngine()
     {
         using var engine = new ParakeetEngine(Model("encoder-parakeet-tdt-0.6b-v2.onnx"), Model("decoder_joint-parakeet-tdt-0.6b-v2.onnx"), Model("parakeet_vocab_1024.json"));
@@ -84,6 +129,9 @@ public sealed class AsrTests : IDisposable
     {
         public List<(int Target, int Time, float State)> Calls { get; } = [];
 
+        /// <summary>Returns the token and duration as the backend's own prediction instead of logits.</summary>
+        public bool Predicts { get; init; }
+
         public DecoderStepOutput RunDecoderStep(EncoderOutput encoderOutput, int targetToken, float[] state1, float[] state2, int timeIndex = 0)
         {
             var (token, duration) = script[Calls.Count];
@@ -92,7 +140,9 @@ public sealed class AsrTests : IDisposable
             logits[token] = 1;
             logits[4 + duration] = 1;
             var state = Enumerable.Repeat((float)Calls.Count, DecoderConstants.StateSize).ToArray();
-            return new DecoderStepOutput(logits, logits.Length, state, state);
+            return Predicts
+                ? new DecoderStepOutput(new float[1], 1, state, state, token, duration)
+                : new DecoderStepOutput(logits, logits.Length, state, state);
         }
     }
 }
