@@ -120,9 +120,10 @@ public static class Phase4Bench
             partialIntervalP50Samples.AddRange(CalcPartialIntervals(updateEvents));
 
             var normalizedReference = NormalizeForWer(fixture.Transcript);
-            var normalizedStreaming = NormalizeForWer(batchResult.Text);
+            var normalizedBatch = NormalizeForWer(batchResult.Text);
+            var normalizedStreaming = NormalizeForWer(transcriber.CompletedTranscript() ?? string.Empty);
 
-            var batchWer = ComputeWer(normalizedReference, normalizedStreaming);
+            var batchWer = ComputeWer(normalizedReference, normalizedBatch);
             var streamingFinalWer = ComputeWer(normalizedReference, normalizedStreaming);
             var deltaPct = ComputeRelativeDeltaPct(batchWer, streamingFinalWer);
             deltaPctSamples.Add(deltaPct);

@@ -57,5 +57,10 @@ public sealed class TranscriptionCliTests : IDisposable
         Assert.StartsWith("Phase4Bench Summary", stdout);
         Assert.Contains("utterances=1", stdout);
         Assert.Contains("final_vs_batch_wer_p95_pct=0.00", stdout);
+
+        // A word in the last 60 ms is too short a tail for the streaming pass but not for the batch one.
+        TestModels.WriteWav(_temp.File("tone.wav"), TestModels.Tone(silenceSeconds: 0.64, toneSeconds: 0.06)[..11200]);
+        var late = Run("phase4-bench", "--manifest", _temp.File("manifest.jsonl"));
+        Assert.Contains("gate_final_vs_batch_wer_p95_le_5pct=False", late.Stdout);
     }
 }
