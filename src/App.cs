@@ -237,8 +237,10 @@ public partial class App : Application
                 isTerminating: true,
                 observability?.GetRecentBreadcrumbs(limit: 100) ?? Array.Empty<Breadcrumb>());
             // Marking the exception handled keeps the app running even though the event is
-            // recorded as terminating.
-            eventArgs.Handled = true;
+            // recorded as terminating. A startup failure with neither the tray host nor a window
+            // (onboarding) up is left unhandled, so the process ends and frees the
+            // single-instance mutex instead of staying alive with no tray icon.
+            eventArgs.Handled = app is App { _trayHost: not null } || app.Windows.Count > 0;
         };
 
         AppDomain.CurrentDomain.UnhandledException += (_, eventArgs) =>
