@@ -89,7 +89,7 @@ public partial class FormattingSettingsSection : UserControl
         // owns the token source.
         _formatterDownloadCts?.Cancel();
         _formatterDownloadCts?.Dispose();
-        _formatterDownloadCts = new CancellationTokenSource();
+        var downloadCts = _formatterDownloadCts = new CancellationTokenSource();
         var cancellationToken = _formatterDownloadCts.Token;
 
         _viewModel.BeginFormatterModelDownload(item.Id);
@@ -126,10 +126,13 @@ public partial class FormattingSettingsSection : UserControl
             // Runs on success, cancel and failure so row install flags match disk after any
             // outcome.
             _viewModel.RefreshFormatterCatalogInstallStatus(_formatterModelManager.IsModelAvailable);
-            // If another download replaced the token source meanwhile, this disposes and clears
-            // that newer one too.
-            _formatterDownloadCts?.Dispose();
-            _formatterDownloadCts = null;
+            // Only this download's own token source is released; if another download replaced it
+            // meanwhile, the newer one stays so its Cancel still works.
+            if (_formatterDownloadCts == downloadCts)
+            {
+                downloadCts.Dispose();
+                _formatterDownloadCts = null;
+            }
         }
     }
 
