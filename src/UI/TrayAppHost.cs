@@ -1050,6 +1050,9 @@ public sealed class TrayAppHost : IDisposable
                     {
                         pipeline.Start(deviceId);
                         startSw.Stop();
+                        // Cleared before the synchronous UI marshal below, because a stop waiting
+                        // on the UI thread for this flag would otherwise block that marshal.
+                        Interlocked.Exchange(ref _startInFlight, 0);
                         _logger.Information(
                             "[UX] hotkey_press_dispatch_ms={DispatchMs:0.00} pipeline_start_ms={PipelineStartMs:0.00}",
                             dispatchMs,
