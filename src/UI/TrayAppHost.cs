@@ -2125,7 +2125,9 @@ public sealed class TrayAppHost : IDisposable
                         Gesture = _hotkeyManager.Gesture
                     }
                 };
-                _appSettingsStore.Save(_appSettings);
+                // Saved through the debounced save, which replaces a pending save of the settings
+                // that still name the failing gesture instead of being overwritten by it.
+                ScheduleDebouncedSettingsSave(_postProcessingSettings, _appSettings);
             }
             catch (Exception fallbackEx)
             {
