@@ -1274,7 +1274,9 @@ public sealed class TrayAppHost : IDisposable
 
     private void SetError(string message, string? detail = null)
     {
-        _state.IsReady = false;
+        // A built pipeline stays usable after a start, capture or transcription error, so only a
+        // missing one makes the app not ready; the next press or tray start tries again.
+        _state.IsReady = _state.IsReady && _pipeline is not null;
         _state.PipelineState = PipelineState.Idle;
         _state.AudioLevel = 0;
         _state.IsStreamingActive = false;
