@@ -83,6 +83,7 @@ public sealed class TrayAppHost : IDisposable
     private bool _pendingStartOnIdle;
     private string? _pendingInjectionText;
     private ForegroundAppInfo? _pendingInjectionApp;
+    private int _pendingInjectionDeleteCount;
     private bool _awaitingFinalResult;
     private ulong _finalResultGeneration;
     private int _startInFlight;
@@ -886,6 +887,7 @@ public sealed class TrayAppHost : IDisposable
                                             // Modifiers held — defer backspaces until release.
                                             _pendingInjectionText = finalText;
                                             _pendingInjectionApp = foregroundApp;
+                                            _pendingInjectionDeleteCount = _dictationSession.InjectedLength;
                                             _logger.Information("Deferring revision until modifiers released. RunId={RunId}", activeRunId);
                                         }
                                     }
@@ -1345,6 +1347,7 @@ public sealed class TrayAppHost : IDisposable
             {
                 _pendingInjectionText = text;
                 _pendingInjectionApp = foregroundApp;
+                _pendingInjectionDeleteCount = 0;
                 _logger.Information("Deferring injection until modifiers released. RunId={RunId}", _activeRunId);
                 return;
             }
@@ -1382,8 +1385,24 @@ public sealed class TrayAppHost : IDisposable
 
         var text = _pendingInjectionText;
         var app = _pendingInjectionApp;
+        var deleteCount = _pendingInjectionDeleteCount;
         _pendingInjectionText = null;
         _pendingInjectionApp = null;
+        _pendingInjectionDeleteCount = 0;
+
+        // A deferred cross-burst revision still deletes the earlier text before typing its own.
+        if (deleteCount > 0)
+        {
+            var method = app?.IsTerminal == true
+                ? TextInjectionMethod.TerminalTyping
+                : TextInjectionMethod.UnicodeSendInput;
+            if (_textInjectionService.ReplaceLastInjection(deleteCount, text, method))
+            {
+                RememberInjectedText(text, app);
+            }
+
+            return;
+        }
 
         TryInjectTranscription(text, app);
     }
