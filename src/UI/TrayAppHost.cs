@@ -358,10 +358,14 @@ public sealed class TrayAppHost : IDisposable
             UpdateDeveloperUiVisibility();
 
             // The new gesture is tried first. The previous settings are passed as the fallback, so
-            // a failed registration restores a working hotkey.
-            if (previousHotkey != _appSettings.Hotkey)
+            // a failed registration restores a working hotkey. One that registers also ends the
+            // not-ready state a failed registration at startup left, which no pipeline rebuild
+            // clears when only the hotkey changed.
+            if (previousHotkey != _appSettings.Hotkey &&
+                TryApplyHotkeySettings(previousHotkey, showUiErrors: true) &&
+                _pipeline is not null)
             {
-                TryApplyHotkeySettings(previousHotkey, showUiErrors: true);
+                _state.IsReady = true;
             }
 
             // The overlay reads its position only when it is created, so a position change drops
