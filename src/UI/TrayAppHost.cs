@@ -83,6 +83,7 @@ public sealed class TrayAppHost : IDisposable
     private bool _pendingStartOnIdle;
     private string? _pendingInjectionText;
     private ForegroundAppInfo? _pendingInjectionApp;
+    private int _pendingInjectionDeleteCount;
     private bool _awaitingFinalResult;
     private ulong _finalResultGeneration;
     private int _startInFlight;
@@ -357,10 +358,14 @@ public sealed class TrayAppHost : IDisposable
             UpdateDeveloperUiVisibility();
 
             // The new gesture is tried first. The previous settings are passed as the fallback, so
-            // a failed registration restores a working hotkey.
-            if (previousHotkey != _appSettings.Hotkey)
+            // a failed registration restores a working hotkey. One that registers also ends the
+            // not-ready state a failed registration at startup left, which no pipeline rebuild
+            // clears when only the hotkey changed.
+            if (previousHotkey != _appSettings.Hotkey &&
+                TryApplyHotkeySettings(previousHotkey, showUiErrors: true) &&
+                _pipeline is not null)
             {
-                TryApplyHotkeySettings(previousHotkey, showUiErrors: true);
+                _state.IsReady = true;
             }
 
             // The overlay reads its position only when it is created, so a position change drops
@@ -886,6 +891,7 @@ public sealed class TrayAppHost : IDisposable
                                             // Modifiers held — defer backspaces until release.
                                             _pendingInjectionText = finalText;
                                             _pendingInjectionApp = foregroundApp;
+                                            _pendingInjectionDeleteCount = _dictationSession.InjectedLength;
                                             _logger.Information("Deferring revision until modifiers released. RunId={RunId}", activeRunId);
                                         }
                                     }
@@ -1050,6 +1056,9 @@ public sealed class TrayAppHost : IDisposable
                     {
                         pipeline.Start(deviceId);
                         startSw.Stop();
+                        // Cleared before the synchronous UI marshal below, because a stop waiting
+                        // on the UI thread for this flag would otherwise block that marshal.
+                        Interlocked.Exchange(ref _startInFlight, 0);
                         _logger.Information(
                             "[UX] hotkey_press_dispatch_ms={DispatchMs:0.00} pipeline_start_ms={PipelineStartMs:0.00}",
                             dispatchMs,
@@ -1271,7 +1280,9 @@ public sealed class TrayAppHost : IDisposable
 
     private void SetError(string message, string? detail = null)
     {
-        _state.IsReady = false;
+        // A built pipeline stays usable after a start, capture or transcription error, so only a
+        // missing one makes the app not ready; the next press or tray start tries again.
+        _state.IsReady = _state.IsReady && _pipeline is not null;
         _state.PipelineState = PipelineState.Idle;
         _state.AudioLevel = 0;
         _state.IsStreamingActive = false;
@@ -1340,6 +1351,7 @@ public sealed class TrayAppHost : IDisposable
             {
                 _pendingInjectionText = text;
                 _pendingInjectionApp = foregroundApp;
+                _pendingInjectionDeleteCount = 0;
                 _logger.Information("Deferring injection until modifiers released. RunId={RunId}", _activeRunId);
                 return;
             }
@@ -1377,8 +1389,24 @@ public sealed class TrayAppHost : IDisposable
 
         var text = _pendingInjectionText;
         var app = _pendingInjectionApp;
+        var deleteCount = _pendingInjectionDeleteCount;
         _pendingInjectionText = null;
         _pendingInjectionApp = null;
+        _pendingInjectionDeleteCount = 0;
+
+        // A deferred cross-burst revision still deletes the earlier text before typing its own.
+        if (deleteCount > 0)
+        {
+            var method = app?.IsTerminal == true
+                ? TextInjectionMethod.TerminalTyping
+                : TextInjectionMethod.UnicodeSendInput;
+            if (_textInjectionService.ReplaceLastInjection(deleteCount, text, method))
+            {
+                RememberInjectedText(text, app);
+            }
+
+            return;
+        }
 
         TryInjectTranscription(text, app);
     }
@@ -2122,7 +2150,9 @@ public sealed class TrayAppHost : IDisposable
                         Gesture = _hotkeyManager.Gesture
                     }
                 };
-                _appSettingsStore.Save(_appSettings);
+                // Saved through the debounced save, which replaces a pending save of the settings
+                // that still name the failing gesture instead of being overwritten by it.
+                ScheduleDebouncedSettingsSave(_postProcessingSettings, _appSettings);
             }
             catch (Exception fallbackEx)
             {
