@@ -36,7 +36,17 @@ public static class Phase4Bench
             return 2;
         }
 
-        var paths = ModelPathResolver.Resolve();
+        ModelPaths paths;
+        try
+        {
+            paths = ModelPathResolver.Resolve();
+        }
+        catch (FileNotFoundException ex)
+        {
+            stderr.WriteLine($"[Phase4Bench] {ex.Message}");
+            return 1;
+        }
+
         using var engine = new ParakeetEngine(paths.EncoderPath, paths.DecoderPath, paths.VocabularyPath);
         var streamingOptions = BuildStreamingOptionsFromEnv();
 

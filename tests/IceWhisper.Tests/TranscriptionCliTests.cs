@@ -62,5 +62,8 @@ public sealed class TranscriptionCliTests : IDisposable
         TestModels.WriteWav(_temp.File("tone.wav"), TestModels.Tone(silenceSeconds: 0.64, toneSeconds: 0.06)[..11200]);
         var late = Run("phase4-bench", "--manifest", _temp.File("manifest.jsonl"));
         Assert.Contains("gate_final_vs_batch_wer_p95_le_5pct=False", late.Stdout);
+
+        Environment.SetEnvironmentVariable("ICEWHISPER_MODELS_DIR", _temp.File("empty"));
+        Assert.Equal(1, Run("phase4-bench", "--manifest", _temp.File("manifest.jsonl")).Code);
     }
 }
