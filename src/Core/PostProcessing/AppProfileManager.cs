@@ -45,12 +45,13 @@ public sealed class AppProfileManager
             // Matching on Id or on the process name (ignoring case) means a new profile for an
             // already listed program replaces that entry instead of adding a second one for the
             // same program.
-            var existingIndex = _profilesCache!.FindIndex(existing => existing.Id == profile.Id || string.Equals(existing.AppProcessName, profile.AppProcessName, StringComparison.OrdinalIgnoreCase));
+            bool Matches(AppProfile existing) => existing.Id == profile.Id || string.Equals(existing.AppProcessName, profile.AppProcessName, StringComparison.OrdinalIgnoreCase);
+            var existingIndex = _profilesCache!.FindIndex(Matches);
             if (existingIndex >= 0)
             {
                 _profilesCache[existingIndex] = profile;
                 // A second entry that matched on the other key goes too, so one is left.
-                _profilesCache.RemoveAll(existing => !ReferenceEquals(existing, profile) && (existing.Id == profile.Id || string.Equals(existing.AppProcessName, profile.AppProcessName, StringComparison.OrdinalIgnoreCase)));
+                _profilesCache.RemoveAll(existing => !ReferenceEquals(existing, profile) && Matches(existing));
             }
             else
             {
