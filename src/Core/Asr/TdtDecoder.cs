@@ -40,8 +40,8 @@ public sealed class TdtDecoder
 
         // The states start at zero for every utterance and are replaced only when a step is
         // accepted.
-        float[] state1 = new float[1280];
-        float[] state2 = new float[1280];
+        float[] state1 = new float[DecoderConstants.StateSize];
+        float[] state2 = new float[DecoderConstants.StateSize];
 
         int currentToken = _blankIndex;
         int currentTime = 0;

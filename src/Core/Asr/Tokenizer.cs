@@ -78,9 +78,9 @@ public sealed class Tokenizer
             builder.Append(token);
         }
 
-        string collapsed = builder.ToString().Trim();
+        string trimmed = builder.ToString().Trim();
         // Runs of whitespace inside the text, including any inside tokens, become single spaces.
         // For example, "a  b" becomes "a b".
-        return Regex.Replace(collapsed, @"\s+", " ");
+        return Regex.Replace(trimmed, @"\s+", " ");
     }
 }

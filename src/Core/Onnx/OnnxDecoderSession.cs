@@ -118,7 +118,7 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
             // placeholder with vocab 1, and the token and duration fields carry the prediction.
             if (predictedToken.HasValue)
             {
-                var predictedDuration = TryResolvePredictedDuration(outputs);
+                var predictedDuration = ResolvePredictedDuration(outputs);
                 return new DecoderStepOutput(
                     new float[1],
                     1,
@@ -206,7 +206,7 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
 
         // Float inputs containing "state" are sorted by name, case-insensitively, so the
         // positional fallback for the two states is deterministic.
-        var floatInputs = inputMetadata
+        var stateInputs = inputMetadata
             .Where(kvp => IsFloatTensor(kvp.Value) && ContainsIgnoreCase(kvp.Key, "state"))
             .Select(kvp => kvp.Key)
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -214,7 +214,7 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
             .ToList();
         // At least two state-like inputs are required even when the aliases would match, because
         // the positional fallback indexes into this list.
-        if (floatInputs.Count < 2)
+        if (stateInputs.Count < 2)
         {
             throw new OnnxRuntimeException($"Unable to resolve decoder state input names. Available inputs: {string.Join(", ", inputMetadata.Keys)}");
         }
@@ -222,13 +222,13 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
         // The always-false predicate limits state1 to alias matches. Without a match, it takes the
         // first state-like input by name.
         var state1Input = ResolveOptionalInputName(inputMetadata, ["input_states_1", "input_state_1", "state_1", "state1"], static (_, _) => false)
-            ?? floatInputs[0];
+            ?? stateInputs[0];
         var state2Input = ResolveOptionalInputName(inputMetadata, ["input_states_2", "input_state_2", "state_2", "state2"], static (_, _) => false);
         // If no alias matched, or both states resolved to the same input, state2 becomes the first
         // other state-like input.
         if (string.IsNullOrWhiteSpace(state2Input) || string.Equals(state1Input, state2Input, StringComparison.OrdinalIgnoreCase))
         {
-            state2Input = floatInputs.FirstOrDefault(name => !string.Equals(name, state1Input, StringComparison.OrdinalIgnoreCase));
+            state2Input = stateInputs.FirstOrDefault(name => !string.Equals(name, state1Input, StringComparison.OrdinalIgnoreCase));
         }
         if (string.IsNullOrWhiteSpace(state2Input))
         {
@@ -425,7 +425,7 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
     /// The duration defaults to 1 when no matching output exists or when the value read is zero or
     /// negative, so each step always advances by at least one frame.
     /// </summary>
-    private static int TryResolvePredictedDuration(IDisposableReadOnlyCollection<DisposableNamedOnnxValue> outputs)
+    private static int ResolvePredictedDuration(IDisposableReadOnlyCollection<DisposableNamedOnnxValue> outputs)
     {
         foreach (var alias in new[] { "prednet_lengths", "lengths", "length" })
         {
@@ -520,9 +520,8 @@ public sealed class OnnxDecoderSession : ITdtDecoderBackend, IDisposable
             return positiveDims;
         }
 
-        var rank = defaultRank;
-        var shape = new int[rank];
-        for (var i = 0; i < rank; i++)
+        var shape = new int[defaultRank];
+        for (var i = 0; i < defaultRank; i++)
         {
             shape[i] = i < positiveDims.Length ? positiveDims[i] : 1;
         }

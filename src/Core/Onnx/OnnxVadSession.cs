@@ -123,8 +123,7 @@ public sealed class OnnxVadSession : IDisposable
             float probability;
             if (outputTensor is DenseTensor<float> denseOutput && denseOutput.Buffer.Length > 0)
             {
-                var outputBuffer = denseOutput.Buffer.Span;
-                probability = outputBuffer[0];
+                probability = denseOutput.Buffer.Span[0];
             }
             else
             {
