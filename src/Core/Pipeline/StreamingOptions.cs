@@ -12,7 +12,7 @@ public sealed record StreamingOptions
         int maxConsecutiveFailures = 3)
     {
         Enabled = enabled;
-        // Counts are clamped to at least 1 so sizes and failure limits are never zero or negative.
+        // Chunk sizes and the failure limit are clamped to at least 1, context sizes to at least 0.
         ChunkSamples = Math.Max(1, chunkSamples);
         MinSamplesForPartial = Math.Max(1, minSamplesForPartial);
         LeftContextSamples = Math.Max(0, leftContextSamples);

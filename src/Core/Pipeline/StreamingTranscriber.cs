@@ -248,15 +248,13 @@ public sealed class StreamingTranscriber : IStreamingProvider
     {
         try
         {
-            TimeSpan speechEndDelay = DateTime.UtcNow - request.SpeechEndUtc;
-            double speechEndDelayMs = speechEndDelay.TotalMilliseconds;
+            double speechEndDelayMs = (DateTime.UtcNow - request.SpeechEndUtc).TotalMilliseconds;
             DateTime inferenceStartedAt = DateTime.UtcNow;
 
             (string text, bool isFinal, (double featureMs, double encoderMs, double decoderMs) profileMs) =
                 TranscribeStreaming(request.Audio, request.Context);
 
-            TimeSpan inferenceElapsed = DateTime.UtcNow - inferenceStartedAt;
-            double inferenceMs = inferenceElapsed.TotalMilliseconds;
+            double inferenceMs = (DateTime.UtcNow - inferenceStartedAt).TotalMilliseconds;
 
             // Work from a superseded run or a suppressed transcriber is dropped here, after
             // inference has already run, because queued work is never cancelled.

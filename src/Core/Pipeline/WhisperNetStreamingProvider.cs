@@ -187,8 +187,7 @@ public sealed class WhisperNetStreamingProvider : IStreamingProvider
             InferenceRequest? pendingFinalRequest = null;
             var decodeStartedUtc = DateTime.UtcNow;
             var result = _engine.Transcribe(request.Audio, default);
-            var decodeElapsed = DateTime.UtcNow - decodeStartedUtc;
-            var decodeDurationMs = decodeElapsed.TotalMilliseconds;
+            var decodeDurationMs = (DateTime.UtcNow - decodeStartedUtc).TotalMilliseconds;
 
             OnSpanComplete?.Invoke(
                 "asr.streamingWhisperDecode",
@@ -251,13 +250,12 @@ public sealed class WhisperNetStreamingProvider : IStreamingProvider
 
                 // For interim updates this measures time since the request was built, not since
                 // speech ended.
-                var postProcessDuration = DateTime.UtcNow - request.SpeechEndUtc;
-                var postProcessMs = postProcessDuration.TotalMilliseconds;
+                var latencyMs = (DateTime.UtcNow - request.SpeechEndUtc).TotalMilliseconds;
                 OnPartialResult?.Invoke(new StreamingUpdate(
                     transcript,
                     request.IsFinal,
                     true,
-                    postProcessMs,
+                    latencyMs,
                     request.Revision,
                     request.Audio.Length,
                     0,
