@@ -58,10 +58,10 @@ public sealed class AppSettingsStore
 
         // A JSON "null" payload is rejected here, while the same content on disk loads as
         // defaults.
-        var snapshot = JsonSerializer.Deserialize<AppSettingsDocument>(payload, JsonOptions)
+        var document = JsonSerializer.Deserialize<AppSettingsDocument>(payload, JsonOptions)
             ?? throw new InvalidOperationException("Invalid settings payload.");
 
-        var normalized = Normalize(snapshot);
+        var normalized = Normalize(document);
         Save(normalized);
         // Re-reads from disk so the caller gets exactly what a later Load will return.
         return Load();

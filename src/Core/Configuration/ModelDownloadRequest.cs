@@ -5,7 +5,7 @@ namespace IceWhisper.Core.Configuration;
 /// <param name="ModelsDirectory">Local directory to download files into.</param>
 /// <param name="Files">Manifest of files to download.</param>
 /// <param name="VerifyChecksums">When true, downloaded files are checked against the manifest.</param>
-/// <param name="MaxAttemptsPerFile">Per-file retry ceiling for download failures.</param>
+/// <param name="MaxAttemptsPerFile">Per-file limit on download attempts, the first one included.</param>
 /// <param name="Progress">Optional progress sink.</param>
 /// <param name="CancellationToken">Token used to cancel the download.</param>
 public sealed record ModelDownloadRequest(

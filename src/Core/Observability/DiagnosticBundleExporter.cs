@@ -63,7 +63,7 @@ public sealed class DiagnosticBundleExporter
 
         // When no breadcrumb rows exist, breadcrumbs attached to errors are used, capped at the
         // last 100 after flattening.
-        var fallbackBreadcrumbs = breadcrumbs.Count == 0
+        var recentBreadcrumbs = breadcrumbs.Count == 0
             ? errors.SelectMany(error => error.Breadcrumbs).TakeLast(100).ToList()
             : breadcrumbs;
 
@@ -82,7 +82,7 @@ public sealed class DiagnosticBundleExporter
             }
         }
 
-        var bundle = new DiagnosticBundle(
+        return new DiagnosticBundle(
             ExportedAt: DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture),
             AppVersion: Sanitize(context.AppVersion),
             BuildNumber: Sanitize(context.BuildNumber),
@@ -92,10 +92,8 @@ public sealed class DiagnosticBundleExporter
             Errors: errors,
             Spans: spans,
             Crashes: crashes,
-            RecentBreadcrumbs: fallbackBreadcrumbs,
+            RecentBreadcrumbs: recentBreadcrumbs,
             Settings: safeSettings);
-
-        return bundle;
     }
 
     public DiagnosticBundle Export(string outputPath, IReadOnlyDictionary<string, string>? settings = null)
@@ -222,10 +220,10 @@ public sealed class DiagnosticBundleExporter
     {
         // Tries the structured crash record first; if that fails, the payload is tried as a bare
         // JSON string and wrapped with placeholder fields.
-        var legacy = DeserializePayload<CrashEvent>(row.PayloadJson);
-        if (legacy is not null)
+        var crash = DeserializePayload<CrashEvent>(row.PayloadJson);
+        if (crash is not null)
         {
-            return legacy;
+            return crash;
         }
 
         // Only a payload that is a JSON string literal gets here; any other shape yields null and

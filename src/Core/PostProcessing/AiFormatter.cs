@@ -82,7 +82,7 @@ public sealed class RuleBasedFormatterEngine : IAiFormatterEngine
         if (string.IsNullOrEmpty(result)) return text;
 
         // Drops a dangling conjunction at the end of the utterance, e.g. "call me and" becomes
-        // "call me"; a lone "and" is caught by the next check.
+        // "call me"; a lone "and" has no space before it and is kept.
         result = TrailingConjunctionPattern.Replace(result, "");
         result = result.Trim();
 
@@ -260,7 +260,7 @@ public sealed class AiFormatter
         // Every input is cut to its limit before use, and each fallback result returns this
         // clamped text rather than the caller's original string.
         var guardedText = Clamp(text, _limits.MaxInputCharacters);
-        var guardedPrompt = customPrompt is null ? null : Clamp(customPrompt, _limits.MaxCustomPromptCharacters);
+        var guardedCustomPrompt = customPrompt is null ? null : Clamp(customPrompt, _limits.MaxCustomPromptCharacters);
         var guardedContext = context is null ? null : Clamp(context, _limits.MaxContextCharacters);
         var guardedPreviousInjection = previousInjection is null ? null : Clamp(previousInjection, _limits.MaxPreviousInjectionCharacters);
 
@@ -273,7 +273,7 @@ public sealed class AiFormatter
                 _engine.AvailabilityReason ?? "formatter backend unavailable");
         }
 
-        string prompt = BuildContextAwarePrompt(guardedText, mode, guardedPrompt, guardedContext, guardedPreviousInjection);
+        string prompt = BuildContextAwarePrompt(guardedText, mode, guardedCustomPrompt, guardedContext, guardedPreviousInjection);
         // The assembled prompt is clamped again as a whole, so the base instructions plus both
         // tagged sections never exceed the overall prompt limit.
         string guardedPromptText = Clamp(prompt, _limits.MaxPromptCharacters);
@@ -281,7 +281,7 @@ public sealed class AiFormatter
         try
         {
             var formatted = await RunWithTimeoutAsync(
-                () => _engine.GenerateAsync(guardedText, guardedPromptText, mode, guardedPrompt, cancellationToken),
+                () => _engine.GenerateAsync(guardedText, guardedPromptText, mode, guardedCustomPrompt, cancellationToken),
                 effectiveTimeout,
                 cancellationToken).ConfigureAwait(false);
 
