@@ -50,8 +50,8 @@ public static class Phase4Bench
         using var engine = new ParakeetEngine(paths.EncoderPath, paths.DecoderPath, paths.VocabularyPath);
         var streamingOptions = BuildStreamingOptionsFromEnv();
 
-        var firstPartialP50Samples = new List<double>();
-        var partialIntervalP50Samples = new List<double>();
+        var firstPartialSamples = new List<double>();
+        var partialIntervalSamples = new List<double>();
         var resetCounts = new List<int>();
         var deltaPctSamples = new List<double>();
         var featureSamples = new List<double>();
@@ -110,8 +110,8 @@ public static class Phase4Bench
                 }
             }
 
-            // A trailing silent frame marked hasSpeech false signals the end of the utterance so
-            // the transcriber can flush its final result.
+            // A trailing silent frame marked isSpeechActive false signals the end of the
+            // utterance so the transcriber can flush its final result.
             transcriber.FeedChunk(new AudioChunk(new float[frameSamples], sampleRate, baseTime), isSpeechActive: false);
             WaitForQuiescence(updateEvents);
             // Quiescence waits for callbacks to stop, and idle then waits for the transcriber's
@@ -122,12 +122,12 @@ public static class Phase4Bench
             {
                 // First-partial latency is wall-clock time from the start of feeding, so in
                 // non-realtime mode it depends on how fast frames are pushed.
-                firstPartialP50Samples.Add((firstPartialAt.Value - runStart).TotalMilliseconds);
+                firstPartialSamples.Add((firstPartialAt.Value - runStart).TotalMilliseconds);
             }
 
             var resetCount = CountPartialResets(updateEvents.Select(e => e.Update));
             resetCounts.Add(resetCount);
-            partialIntervalP50Samples.AddRange(CalcPartialIntervals(updateEvents));
+            partialIntervalSamples.AddRange(CalcPartialIntervals(updateEvents));
 
             var normalizedReference = NormalizeForWer(fixture.Transcript);
             var normalizedBatch = NormalizeForWer(batchResult.Text);
@@ -159,10 +159,10 @@ public static class Phase4Bench
             }
         }
 
-        var p50FirstPartialMs = Percentile(firstPartialP50Samples, 0.50);
-        var p95FirstPartialMs = Percentile(firstPartialP50Samples, 0.95);
-        var p50PartialIntervalMs = Percentile(partialIntervalP50Samples, 0.50);
-        var p95PartialIntervalMs = Percentile(partialIntervalP50Samples, 0.95);
+        var p50FirstPartialMs = Percentile(firstPartialSamples, 0.50);
+        var p95FirstPartialMs = Percentile(firstPartialSamples, 0.95);
+        var p50PartialIntervalMs = Percentile(partialIntervalSamples, 0.50);
+        var p95PartialIntervalMs = Percentile(partialIntervalSamples, 0.95);
         // Average rather than a percentile, and NaN when no fixture ran.
         var avgResetCount = resetCounts.Count > 0 ? resetCounts.Average() : double.NaN;
         var p95DeltaPct = Percentile(deltaPctSamples, 0.95);
@@ -271,10 +271,10 @@ public static class Phase4Bench
                 return Path.GetFullPath(fromManifestDir);
             }
 
-            var fromProjectRoot = Path.Combine(Directory.GetCurrentDirectory(), audioPath);
-            if (File.Exists(fromProjectRoot))
+            var fromCurrentDirectory = Path.Combine(Directory.GetCurrentDirectory(), audioPath);
+            if (File.Exists(fromCurrentDirectory))
             {
-                return Path.GetFullPath(fromProjectRoot);
+                return Path.GetFullPath(fromCurrentDirectory);
             }
         }
 
