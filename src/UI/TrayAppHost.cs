@@ -97,15 +97,15 @@ public sealed class TrayAppHost : IDisposable
         _logger = logger;
         _observability = observability;
         _observabilityStore = observabilityStore;
-        var localState = Path.Combine(
+        var settingsDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "IceWhisper",
             "Settings");
-        _vocabularyStore = new CustomVocabularyStore(Path.Combine(localState, "custom-vocabulary.json"));
-        _appProfileManager = new AppProfileManager(Path.Combine(localState, "app-profiles.json"));
-        _postProcessingSettingsStore = new PostProcessingSettingsStore(Path.Combine(localState, "post-processing.json"));
-        _appSettingsStore = new AppSettingsStore(Path.Combine(localState, "app-settings.json"));
-        _historyStore = new TranscriptionHistoryStore(Path.Combine(localState, "transcription-history.json"));
+        _vocabularyStore = new CustomVocabularyStore(Path.Combine(settingsDir, "custom-vocabulary.json"));
+        _appProfileManager = new AppProfileManager(Path.Combine(settingsDir, "app-profiles.json"));
+        _postProcessingSettingsStore = new PostProcessingSettingsStore(Path.Combine(settingsDir, "post-processing.json"));
+        _appSettingsStore = new AppSettingsStore(Path.Combine(settingsDir, "app-settings.json"));
+        _historyStore = new TranscriptionHistoryStore(Path.Combine(settingsDir, "transcription-history.json"));
         _postProcessingSettings = _postProcessingSettingsStore.Load();
         _appSettings = _appSettingsStore.Load();
         _selectedInputDeviceId = _appSettings.Advanced.DefaultInputDeviceId;
@@ -1044,8 +1044,7 @@ public sealed class TrayAppHost : IDisposable
                 // Snapshot state for the background task before UI state changes.
                 var pipeline = _pipeline;
                 var deviceId = _selectedInputDeviceId;
-                var allowSegmentFinals = ShouldAllowSegmentFinals();
-                pipeline.AllowSegmentFinals = allowSegmentFinals;
+                pipeline.AllowSegmentFinals = ShouldAllowSegmentFinals();
 
                 // Pipeline.Start opens the audio device, which can be slow, so it runs off the UI
                 // thread to keep the hotkey handler responsive.
@@ -1318,9 +1317,9 @@ public sealed class TrayAppHost : IDisposable
         {
             // The item shows Stop while the pipeline is busy, even after _isRecording is cleared,
             // and stays enabled while busy even when not ready.
-            var shouldarkStop = _pipeline is not null && (_isRecording || _pipeline.State != PipelineState.Idle);
-            _toggleRecordingItem.Header = shouldarkStop ? "Stop Recording" : "Start Recording";
-            _toggleRecordingItem.IsEnabled = _pipeline is not null && (_state.IsReady || shouldarkStop);
+            var showStop = _pipeline is not null && (_isRecording || _pipeline.State != PipelineState.Idle);
+            _toggleRecordingItem.Header = showStop ? "Stop Recording" : "Start Recording";
+            _toggleRecordingItem.IsEnabled = _pipeline is not null && (_state.IsReady || showStop);
         }
     }
 
@@ -1428,17 +1427,17 @@ public sealed class TrayAppHost : IDisposable
 
         try
         {
-            var logsDir = Path.Combine(
+            var capturesDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "IceWhisper",
                 "Logs",
                 "captures");
-            Directory.CreateDirectory(logsDir);
+            Directory.CreateDirectory(capturesDir);
 
             // The first 8 hex characters of the run id tie the file to its log lines.
             var runId = _activeRunId == Guid.Empty ? "run-unknown" : "run-" + _activeRunId.ToString("N")[..8];
             var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
-            var path = Path.Combine(logsDir, $"capture-{stamp}-{runId}.wav");
+            var path = Path.Combine(capturesDir, $"capture-{stamp}-{runId}.wav");
 
             var waveFormat = NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(16000, 1);
             using var writer = new NAudio.Wave.WaveFileWriter(path, waveFormat);
@@ -1503,7 +1502,7 @@ public sealed class TrayAppHost : IDisposable
     /// Line breaks become spaces so that the status stays on one line, and text longer than
     /// maxChars is cut and given "...".
     /// </summary>
-    private static string TruncateForLog(string text, int maxChars)
+    private static string TruncateForStatus(string text, int maxChars)
     {
         if (string.IsNullOrEmpty(text) || maxChars <= 0)
         {
@@ -1538,7 +1537,7 @@ public sealed class TrayAppHost : IDisposable
     {
         if (!string.IsNullOrWhiteSpace(result.FallbackReason))
         {
-            return $"Fallback: {TruncateForLog(result.FallbackReason, 120)}";
+            return $"Fallback: {TruncateForStatus(result.FallbackReason, 120)}";
         }
 
         var transforms = result.AppliedTransforms.Count == 0
@@ -1665,8 +1664,8 @@ public sealed class TrayAppHost : IDisposable
     }
 
     /// <summary>
-    /// Runs on a worker thread. It only computes text, and the UI-thread work is left to
-    /// ApplyStopResult.
+    /// Runs on a worker thread, or inline when Dispose waits for the stop. It only computes text,
+    /// and the UI-thread work is left to ApplyStopResult.
     /// </summary>
     private StopComputation ComputeStopResult(DictationPipeline pipeline)
     {
