@@ -320,11 +320,11 @@ public partial class App : Application
         {
             store.Insert(ObservabilityEventType.Crash, envelope, payload);
         }
-        catch (Exception exception2)
+        catch (Exception persistException)
         {
             // Persistence errors are swallowed so crash capture never throws from inside an
             // exception handler.
-            logger.Warning(exception2, "Failed to persist structured crash event.");
+            logger.Warning(persistException, "Failed to persist structured crash event.");
         }
     }
 }

@@ -130,7 +130,7 @@ public partial class DiagnosticsTab : UserControl
 
             // The returned value is a URL built from the bundle and the sanitized path, and it is
             // what gets opened in the browser below.
-            string issueBody = DiagnosticBundleExporter.BuildGitHubIssueUrl(
+            string issueUrl = DiagnosticBundleExporter.BuildGitHubIssueUrl(
                 bundle,
                 sanitizedPath,
                 "https://github.com/peldemex/icewhisper/issues/new");
@@ -141,7 +141,7 @@ public partial class DiagnosticsTab : UserControl
 
             Process.Start(new ProcessStartInfo
             {
-                FileName = issueBody,
+                FileName = issueUrl,
                 UseShellExecute = true
             });
 

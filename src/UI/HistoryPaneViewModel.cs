@@ -61,8 +61,8 @@ public sealed class HistoryPaneViewModel : INotifyPropertyChanged
         get => _selectedEntry;
         set
         {
-            // Reference comparison: a freshly loaded entry with the same Id still counts as a
-            // change and re-raises every derived property.
+            // Value comparison, as TranscriptionEntry is a record: a freshly loaded entry with the
+            // same fields counts as no change and raises nothing.
             if (_selectedEntry == value) return;
             _selectedEntry = value;
             OnPropertyChanged();
@@ -160,9 +160,9 @@ public sealed class HistoryPaneViewModel : INotifyPropertyChanged
         if (!dialog.ShowDialog().GetValueOrDefault()) return;
 
         // Entries are separated by a blank line; only the currently filtered list is exported.
-        var lines = string.Join(Environment.NewLine + Environment.NewLine,
+        var text = string.Join(Environment.NewLine + Environment.NewLine,
             Entries.Select(FormatEntry));
-        File.WriteAllText(dialog.FileName, lines, Encoding.UTF8);
+        File.WriteAllText(dialog.FileName, text, Encoding.UTF8);
     }
 
     public void ClearAll()

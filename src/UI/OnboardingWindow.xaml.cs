@@ -39,8 +39,8 @@ public partial class OnboardingWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
-        // A download still running when the window closes is abandoned; a partial file is resumed
-        // by the next download.
+        // A download still running when the window closes is abandoned; a partial Parakeet file is
+        // resumed by the next download, a Whisper download starts over.
         _downloadCts?.Cancel();
         base.OnClosed(e);
     }

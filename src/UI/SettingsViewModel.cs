@@ -43,10 +43,10 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
     private string _hotkeyGesture = "Shift+Caps";
     private bool _hotkeyToggleMode;
     private double _vadSensitivity = 0.5;
-    private int _streamingChunkMs = 320;
-    private int _streamingLeftContextMs = 2000;
+    private int _streamingChunkMs = StreamingTuning.DefaultChunkMs;
+    private int _streamingLeftContextMs = StreamingTuning.DefaultLeftContextMs;
     private int _streamingRightContextMs;
-    private int _whisperUpdateIntervalMs = 800;
+    private int _whisperUpdateIntervalMs = WhisperTuning.DefaultUpdateIntervalMs;
     private bool _debugLoggingEnabled;
     private string? _selectedInputDeviceId;
     private int _selectedSidebarIndex;
@@ -774,7 +774,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
             var total = progress.TotalBytes.Value;
             // Example: 50,000,000 of 200,000,000 bytes gives 25. The clamp keeps the bar within 0
             // to 100 if more bytes arrive than the reported total.
-            item.DownloadProgressPercent = Math.Clamp((double)progress.BytesReceived * 100d / total, 0d, 100d);
+            item.DownloadProgressPercent = Math.Clamp(progress.BytesReceived * 100d / total, 0d, 100d);
             item.DownloadProgressText = $"{progress.FileName}: {FormatBytes(progress.BytesReceived)} / {FormatBytes(total)}";
             FormatterDownloadPercent = item.DownloadProgressPercent;
             FormatterProgressText = item.DownloadProgressText;
@@ -955,9 +955,9 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         {
             try
             {
-                var paraket = ModelPathResolver.ResolveParakeet();
+                var parakeetPaths = ModelPathResolver.ResolveParakeet();
                 IsSelectedModelInstalled = true;
-                SelectedModelInstallStatus = $"Installed: {Path.GetFileName(paraket.EncoderPath)} + {Path.GetFileName(paraket.DecoderPath)}";
+                SelectedModelInstallStatus = $"Installed: {Path.GetFileName(parakeetPaths.EncoderPath)} + {Path.GetFileName(parakeetPaths.DecoderPath)}";
             }
             catch
             {
@@ -1020,7 +1020,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Progress for an unknown id is ignored. A successful download shows a full bar and a
+    /// A call for an unknown id is ignored. A successful download shows a full bar and a
     /// completion text, and schedules a save so the app can build the pipeline for the new model.
     /// A failed one clears both.
     /// </summary>

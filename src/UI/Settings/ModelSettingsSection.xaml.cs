@@ -82,15 +82,15 @@ public partial class ModelSettingsSection : UserControl
             return;
         }
 
-        var selected = _viewModel.ResolveModelEntry(modelId);
-        if (selected is null)
+        var model = _viewModel.ResolveModelEntry(modelId);
+        if (model is null)
         {
             return;
         }
 
         // Only Whisper.net models are downloaded here; other engines just get their state
         // refreshed.
-        if (selected.EngineType != AsrEngineType.WhisperNet)
+        if (model.EngineType != AsrEngineType.WhisperNet)
         {
             MessageBox.Show(
                 "Parakeet models are provisioned during onboarding/manual setup. Whisper models can be downloaded here.",
@@ -104,27 +104,27 @@ public partial class ModelSettingsSection : UserControl
         try
         {
             _viewModel.IsModelActionInProgress = true;
-            _viewModel.ModelActionStatus = $"Downloading {selected.DisplayName}...";
-            _viewModel.BeginModelDownload(selected.Id);
+            _viewModel.ModelActionStatus = $"Downloading {model.DisplayName}...";
+            _viewModel.BeginModelDownload(model.Id);
 
             // Progress is created on the UI thread, so updates to the view model run there.
             var progress = new System.Progress<ModelDownloadProgress>(entry =>
             {
-                _viewModel.UpdateModelDownloadProgress(selected.Id, entry);
+                _viewModel.UpdateModelDownloadProgress(model.Id, entry);
             });
 
             var modelPath = await _modelManager.DownloadWhisperModelAsync(
-                selected,
+                model,
                 ModelPathResolver.LocalAppDataModelsDir,
                 progress).ConfigureAwait(true);
 
             _viewModel.ModelActionStatus = $"Downloaded: {Path.GetFileName(modelPath)}";
-            _viewModel.EndModelDownload(selected.Id, success: true);
+            _viewModel.EndModelDownload(model.Id, success: true);
         }
         catch (Exception ex)
         {
             _viewModel.ModelActionStatus = $"Download failed: {ex.Message}";
-            _viewModel.EndModelDownload(selected.Id, success: false);
+            _viewModel.EndModelDownload(model.Id, success: false);
             MessageBox.Show(
                 $"Model download failed.\n{ex.Message}",
                 "IceWhisper Settings",
@@ -146,13 +146,13 @@ public partial class ModelSettingsSection : UserControl
             return;
         }
 
-        var selected = _viewModel.ResolveModelEntry(modelId);
-        if (selected is null)
+        var model = _viewModel.ResolveModelEntry(modelId);
+        if (model is null)
         {
             return;
         }
 
-        if (selected.EngineType != AsrEngineType.WhisperNet)
+        if (model.EngineType != AsrEngineType.WhisperNet)
         {
             MessageBox.Show(
                 "Parakeet model deletion is not supported from Settings.",
@@ -177,7 +177,7 @@ public partial class ModelSettingsSection : UserControl
 
         // Each model lives in its own folder under the local app data models directory, named by
         // its id.
-        var modelDir = Path.Combine(ModelPathResolver.LocalAppDataModelsDir, selected.Id);
+        var modelDir = Path.Combine(ModelPathResolver.LocalAppDataModelsDir, model.Id);
         // Nothing on disk to remove; only the displayed state is refreshed.
         if (!Directory.Exists(modelDir))
         {
@@ -186,7 +186,7 @@ public partial class ModelSettingsSection : UserControl
         }
 
         var confirm = MessageBox.Show(
-            $"Delete model '{selected.DisplayName}'?",
+            $"Delete model '{model.DisplayName}'?",
             "IceWhisper Settings",
             MessageBoxButton.YesNo,
             MessageBoxImage.Warning);
@@ -199,7 +199,7 @@ public partial class ModelSettingsSection : UserControl
         {
             // Removes the whole model folder and everything in it.
             Directory.Delete(modelDir, recursive: true);
-            _viewModel.ModelActionStatus = $"Deleted: {selected.DisplayName}";
+            _viewModel.ModelActionStatus = $"Deleted: {model.DisplayName}";
         }
         catch (Exception ex)
         {
