@@ -415,8 +415,9 @@ public sealed class TrayAppHost : IDisposable
             _settingsSaveCts = nextCts;
         }
 
-        // The old source is cancelled outside the lock to keep the lock short. Its own task's
-        // finally block will also dispose it.
+        // The old source is cancelled outside the lock to keep the lock short. A source is
+        // disposed only here or in Dispose, never by its own task, as cancelling a disposed
+        // source throws.
         previousCts?.Cancel();
         previousCts?.Dispose();
 
@@ -443,10 +444,6 @@ public sealed class TrayAppHost : IDisposable
             catch (Exception ex)
             {
                 _logger.Warning(ex, "Unable to persist debounced settings update.");
-            }
-            finally
-            {
-                nextCts.Dispose();
             }
         }, token);
     }
